@@ -212,6 +212,7 @@ public sealed class Account
     /// A current ticket; getting a fresh one if the old one is spent.
     public async Task<string> ServiceToken()
     {
+        if (TestUID != null) return "test";
         if (idToken != null && DateTime.UtcNow < idExpires) return idToken;
         if (refreshToken == null) throw new FenroriaException("Please sign in again.");
         var body = new StringContent($"grant_type=refresh_token&refresh_token={refreshToken}",

@@ -155,7 +155,7 @@ public sealed class AppModel {
 
     public void Changed() => StateChanged?.Invoke();
 
-    public void Select(PaneKind kind, Guid? id) {
+    public void Select(PaneKind kind, Guid? id = null) {
         Pane = kind;
         PaneID = id;
         Changed();
@@ -334,7 +334,7 @@ public sealed class AppModel {
         if (Environment.GetEnvironmentVariable("FENRORIA_SYNC_GUEST") is { } guestCode && Environment.GetEnvironmentVariable("FENRORIA_SYNC_OUT") is { } outDir)
             MainThread.Run(async () => {
                 if (Syncer.Shares.Count == 0 && LinkPayload.FromCode(File.ReadAllText(guestCode)) is { } link)
-                    Syncer.Open(link);
+                    Syncer.Open(link, null);
                 // 300 tries 300 ms apart, about 90 seconds.
                 for (var i = 0; i < 300; i++) {
                     await Task.Delay(300);
@@ -1386,7 +1386,7 @@ public sealed class AppModel {
                 var fsize = t.files[j.Item1].size;
                 running.Add(Task.Run(async () => {
                     // A hosted part gets its slot from the host first; its slot is forgotten once written.
-                    (string root, string slot)? hostedSlot = null;
+                    (string slot, string? loc)? hostedSlot = null;
                     // HostedSlot reads and changes the transfer and the request maps, so it runs
                     // through MainThread.Call rather than on this pool thread.
                     if (hosted) hostedSlot = await MainThread.Call(() => HostedSlot(id, name, wanted, stop.Token));
@@ -1404,7 +1404,7 @@ public sealed class AppModel {
                                 if ((DateTime.UtcNow - lastShown).TotalSeconds > 0.5) { lastShown = DateTime.UtcNow; Changed(); }
                             }),
                             stop.Token,
-                            hostedSlot?.root, hostedSlot?.slot));
+                            hostedSlot?.slot, hostedSlot?.loc));
                     } finally { if (hosted) MainThread.Post(() => { c.slots?.Remove(name); }); }
                 }, stop.Token));
             }
@@ -1443,11 +1443,11 @@ public sealed class AppModel {
             if (hosted) {
                 var once = false;
                 // The manifest asks for its own slot alone, after every part is up.
-                var (root, slot) = await HostedSlot(id, "manifest.dlc", ["manifest.dlc"], cancel);
+                var (slot, loc) = await HostedSlot(id, "manifest.dlc", ["manifest.dlc"], cancel);
                 c.slots?.Remove("manifest.dlc");
                 // UploadToSlot pulls the body through this delegate. It gets the sealed manifest
                 // on the first call, then an empty array to mark the end.
-                c.manifest = await CloudUpload.UploadToSlot(provider, root, slot, sealedBox.Length,
+                c.manifest = await CloudUpload.UploadToSlot(provider, slot, loc, sealedBox.Length,
                     () => { if (once) return []; once = true; return sealedBox; }, () => { }, cancel);
             }
             else c.manifest = await CloudUpload.UploadSmall(provider, sealedBox, "manifest.dlc", c.folder, await acct.Token());
@@ -1729,7 +1729,7 @@ public sealed class AppModel {
     /// next parts without one) when this name was not asked for or the last ask is over a minute
     /// old, then waits until the slot arrives, the transfer goes away or the host refuses.
     /// </summary>
-    private async Task<(string root, string slot)> HostedSlot(Guid id, string name, List<string> wanted, CancellationToken cancel) {
+    private async Task<(string slot, string? loc)> HostedSlot(Guid id, string name, List<string> wanted, CancellationToken cancel) {
         // Polls once a second. It ends by returning the slot, or by OperationCanceledException
         // when the token fires, the transfer is cancelled or its copy deleted. When the host has
         // refused, it ends with a CloudException built like the no-room error.

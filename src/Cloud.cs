@@ -13,7 +13,7 @@ public static class Cloud
     public static string Db => "https://project-rtdb.example";
 
     /// Appended to a path for a request or a listen. Without the ticket, this is the public room.
-    public static string Url(string path, string token)
+    public static string Url(string path, string token = null)
         => Db + "/" + path + ".json" + (token == null ? "" : "?auth=" + token);
 
     /// <summary>

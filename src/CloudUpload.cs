@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Fenroria;
@@ -130,7 +131,7 @@ public static class CloudUpload
                 // and "storageQuotaExceeded", so either spelling becomes a quota error rather than
                 // a generic failure.
                 if (Encoding.UTF8.GetString(m.Item1).Contains("uotaExceeded"))
-                    throw new CloudException("there isn’t enough free space in the account", quota: true);
+                    throw new CloudException("there isn’t enough free space in the account", full: true);
                 // Google has no path to return, so Loc is null.
                 return (m.Item3.Headers.Location?.ToString()
                     ?? throw new CloudException($"Google Drive wouldn’t open an upload ({m.Item2})"), null);
@@ -245,6 +246,143 @@ public static class CloudUpload
                 // Errors are swallowed, so a missing or locked test folder never fails the delete.
                 try { Directory.Delete(folder, true); } catch { }
                 break;
+        }
+    }
+
+    /// <summary>
+    /// Seal pieces [firstPiece, firstPiece + pieces) of a file, stopping at its end, and upload them end to
+    /// end as one object: into a host's slot when one is given (this computer's own account isn't asked
+    /// then), else into this account's folder. Returns what the manifest knows the part by.
+    /// </summary>
+    public static async Task<string> UploadPart(CloudProvider provider, string path, long fileSize, int file, int firstPiece,
+        int pieces, string name, string folder, byte[] key, int pieceSize, Func<Task<string>> token,
+        Action<long> progress, CancellationToken cancel, string? slot = null, string? loc = null)
+    {
+        var last = (int)Math.Min(firstPiece + (long)pieces, (fileSize + pieceSize - 1) / pieceSize);
+        var plainTotal = Math.Min(fileSize, (long)last * pieceSize) - (long)firstPiece * pieceSize;
+        var sealedTotal = CloudSeal.SealedSize(plainTotal, pieceSize);
+        await using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        var next = firstPiece;
+        var pending = new MemoryStream();
+        long handed = 0;
+        // Stretches of exactly Chunk bytes (the last one shorter), as resumable uploads want them.
+        byte[] Next()
+        {
+            cancel.ThrowIfCancellationRequested();
+            while (next < last && pending.Length < Chunk)
+            {
+                var plain = new byte[(int)Math.Min(pieceSize, fileSize - (long)next * pieceSize)];
+                f.Position = (long)next * pieceSize;
+                f.ReadExactly(plain);
+                pending.Write(CloudSeal.Seal(plain, key, CloudSeal.Aad(file, next)));
+                next++;
+            }
+            var all = pending.ToArray();
+            var take = Math.Min(all.Length, Chunk);
+            pending = new MemoryStream();
+            pending.Write(all, take, all.Length - take);
+            handed += take;
+            return all[..take];
+        }
+        void Sent() => progress(sealedTotal == 0 ? 0 : (long)(plainTotal * ((double)handed / sealedTotal)));
+
+        if (slot != null) return await UploadToSlot(provider, slot, loc, sealedTotal, Next, Sent, cancel);
+        switch (provider)
+        {
+            case CloudProvider.test:
+                return await UploadToSlot(provider, Path.Combine(folder, name), null, sealedTotal, Next, Sent, cancel);
+            case CloudProvider.google:
+            {
+                var (upload, _) = await MintSlot(provider, name, folder, await token());
+                var id = await UploadToSlot(provider, upload, null, sealedTotal, Next, Sent, cancel);
+                await CloudHTTP.Json("https://www.googleapis.com/drive/v3/files/" + id + "/permissions", HttpMethod.Post, await token(),
+                    new JsonObject { ["role"] = "reader", ["type"] = "anyone" }, cancel: cancel);
+                return id;
+            }
+            default:
+            {
+                // Dropbox takes at most 150 MB a request, so a part goes up as an upload session.
+                var dest = folder + "/" + name;
+                const string content = "https://content.dropboxapi.com/2/files/upload_session/";
+                var started = await CloudHTTP.Json(content + "start", HttpMethod.Post, await token(), null, Next(),
+                    new Dictionary<string, string> { ["Dropbox-API-Arg"] = CloudHTTP.Arg(new JsonObject { ["close"] = false }) },
+                    "application/octet-stream", cancel);
+                var session = started?["session_id"]?.GetValue<string>() ?? throw new CloudException("Dropbox wouldn’t start an upload");
+                Sent();
+                long offset = handed;
+                for (var data = Next(); ; data = Next())
+                {
+                    var cursor = new JsonObject { ["session_id"] = session, ["offset"] = offset };
+                    var done = handed >= sealedTotal;
+                    JsonObject arg = done
+                        ? new JsonObject { ["cursor"] = cursor, ["commit"] = new JsonObject { ["path"] = dest, ["mode"] = "overwrite", ["mute"] = true } }
+                        : new JsonObject { ["cursor"] = cursor, ["close"] = false };
+                    await CloudHTTP.Json(content + (done ? "finish" : "append_v2"), HttpMethod.Post, await token(), null, data,
+                        new Dictionary<string, string> { ["Dropbox-API-Arg"] = CloudHTTP.Arg(arg) }, "application/octet-stream", cancel);
+                    offset += data.Length;
+                    Sent();
+                    if (done) break;
+                }
+                return await DropboxShare(dest, await token());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Write a body pulled through next (an empty array ends it) into a slot: a Google resumable session,
+    /// a Dropbox temporary upload link or a test path. sent ticks after each stretch goes up. Returns what
+    /// the object is known by: Google's file id, the Dropbox path (loc) or the test path.
+    /// </summary>
+    public static async Task<string> UploadToSlot(CloudProvider provider, string slot, string? loc, long length,
+        Func<byte[]> next, Action sent, CancellationToken cancel)
+    {
+        switch (provider)
+        {
+            case CloudProvider.test:
+            {
+                var aside = slot + ".part";
+                await using (var f = File.Create(aside))
+                    for (var data = next(); data.Length > 0; data = next()) { await f.WriteAsync(data, cancel); sent(); }
+                File.Move(aside, slot, true);
+                return slot;
+            }
+            case CloudProvider.google:
+            {
+                long offset = 0;
+                for (var data = next(); ; data = next())
+                {
+                    var at = 0;
+                    // The session may take only part of a stretch: send the rest until it has it all.
+                    while (true)
+                    {
+                        var piece = data[at..];
+                        var range = piece.Length == 0 ? $"bytes */{length}" : $"bytes {offset}-{offset + piece.Length - 1}/{length}";
+                        var (body, status, resp) = await CloudHTTP.Send(slot, HttpMethod.Put, null, null, piece,
+                            new Dictionary<string, string> { ["Content-Range"] = range }, "application/octet-stream", cancel);
+                        if (status is 200 or 201)
+                            return JsonNode.Parse(body)?["id"]?.GetValue<string?>() ?? throw new CloudException("Upload to Google Drive failed");
+                        if (status != 308) throw CloudHTTP.Failure(status, body);
+                        var taken = resp.Headers.TryGetValues("Range", out var r) && r.First() is var v && v.Contains('-')
+                            ? long.Parse(v[(v.IndexOf('-') + 1)..]) + 1 : 0;
+                        at += (int)(taken - offset);
+                        offset = taken;
+                        if (at >= data.Length) break;
+                    }
+                    sent();
+                    if (data.Length == 0) throw new CloudException("Google Drive didn’t finish the upload");
+                }
+            }
+            default:
+            {
+                // A temporary upload link takes the whole body in one request.
+                var body = new MemoryStream();
+                for (var data = next(); data.Length > 0; data = next()) body.Write(data);
+                var (reply, status, _) = await CloudHTTP.Send(slot, HttpMethod.Post, null, null, body.ToArray(), null,
+                    "application/octet-stream", cancel);
+                if (status is < 200 or >= 300) throw CloudHTTP.Failure(status, reply);
+                sent();
+                return loc ?? slot;
+            }
         }
     }
 }

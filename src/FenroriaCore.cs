@@ -443,7 +443,7 @@ public static class NetworkInfo
 /// <summary>One outbound connection attempt: host + first message out, and ready/closed/timeout → completion.</summary>
 public static class Dialer
 {
-    public static Task<PeerLink> Attempt(string host, int port, WireCrypto crypto, WireMessage first, bool waitForReply, double timeout)
+    public static Task<PeerLink> Attempt(string host, int port, WireCrypto crypto, WireMessage first, bool waitForReply = false, double timeout = 5)
     {
         var link = new PeerLink(host, port, crypto);
         // Continuations run asynchronously, so the awaiting code never runs inline inside Finish

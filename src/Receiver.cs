@@ -200,7 +200,7 @@ public sealed partial class Receiver
             if (t.linkID != null && l.Attempts > 0 && l.Attempts % 2 == 0)
             {
                 var (r, fresh) = await Links.Lookup(t.linkID);
-                if (r == Links.LookupResult.Ok && fresh != null && !fresh.SameAs(p))
+                if (r == Links.LookupResult.Found && fresh != null && !fresh.SameAs(p))
                 {
                     // Only the stored code changes here. The payload is read back from the
                     // transfer just below.
@@ -223,7 +223,7 @@ public sealed partial class Receiver
             // Main is checked again because a callback may have attached a main link during the
             // lookup above. In that case the dialled link joins as a bulk link below.
             if (l.Main == null &&
-                await Dialer.Race(Candidates(t, payload, App?.PortMapper.PublicAddress), crypto, hello, announce: true) is { } won)
+                await Dialer.Race(Candidates(t, payload, App?.PortMapper.PublicAddress), crypto, hello, waitForReply: true) is { } won)
             {
                 (link, host, port) = won;
             }
@@ -243,7 +243,7 @@ public sealed partial class Receiver
     void WaitForSender(Guid id)
     {
         var t = Find(id);
-        if (t == null || t.state is InState.done or InState.stopped or InState.sendingBack or InState.paused) return;
+        if (t == null || t.state is InState.done or InState.stopped or InState.failed or InState.paused) return;
 
         // The cloud copy failed before: after CloudRetrySeconds it gets another chance.
         if (t.cloudFailed == true && t.Payload?.o is { } ro && !ro.Expired && ro.Provider is not null
@@ -422,7 +422,7 @@ public sealed partial class Receiver
                 ApplyManifest(id, t, h);
                 if (t.accepted && t.state != InState.done)
                 {
-                    link.Send(WireMessage.Make(WireKind.wantFiles, new EmptyHeader()));
+                    link.Send(WireMessage.Make(WireKind.start, new EmptyHeader()));
                     t.state = InState.queued;
                     t.note = "Asking the sender to start…";
                 }
@@ -505,7 +505,7 @@ public sealed partial class Receiver
         // No files yet means this is the first manifest. The contact note and the accept
         // notification happen only then.
         var first = t.files.Count == 0;
-        if (first) ContactBook.Note(h.fromEmail, h.fromName, h.company, remember: false, received: true);
+        if (first) ContactBook.Note(h.fromEmail, h.fromName, h.company, sent: false, received: true);
         t.files = h.files;
         t.totalBytes = h.TotalBytes;
         t.fileCount = h.files.Count;
@@ -644,7 +644,7 @@ public sealed partial class Receiver
         t.cloudFailed = true;
         t.viaCloud = null; // no longer true of it, so don't keep showing it
         t.note = $"Couldn’t download from {way} ({e.Message}). Getting it from {t.fromName}’s computer instead.";
-        if (t.state is not (InState.sendingBack or InState.done or InState.paused)) t.state = InState.connecting;
+        if (t.state is not (InState.failed or InState.done or InState.paused)) t.state = InState.connecting;
         Changed();
         Connect(id);
     }
@@ -725,7 +725,6 @@ public sealed partial class Receiver
             // The sender has to dial us: tell it how many connections, and where to.
             if (App is not { } app) return;
             var hosts = new List<string>();
-            if (l.Main?.RemoteHost is { } via) hosts.Add(via);
             hosts.AddRange(NetworkInfo.LinkHosts(app.PortMapper.PublicAddress));
 
             if (l.Main is { } main)
@@ -1061,7 +1060,7 @@ public sealed partial class Receiver
         // The connection is already there; ask for it to start.
         if (live.TryGetValue(id, out var l) && l.Main != null)
         {
-            l.Main.Send(WireMessage.Make(WireKind.wantFiles, new EmptyHeader()));
+            l.Main.Send(WireMessage.Make(WireKind.start, new EmptyHeader()));
             t.state = InState.queued;
             t.note = "Asking the sender to start…";
         }
@@ -1117,7 +1116,7 @@ public sealed partial class Receiver
     {
         // Only a transfer still in progress is stopped, and the sender told. A finished one is
         // simply dropped from the list.
-        if (Find(id) is { state: not (InState.sendingBack or InState.done or InState.stopped) }) Stop(id);
+        if (Find(id) is { state: not (InState.failed or InState.done or InState.stopped) }) Stop(id);
         Teardown(id);
         Transfers.RemoveAll(x => x.id == id);
         Branding.Forget(id);
@@ -1178,6 +1177,8 @@ public sealed partial class Receiver
                 // 25 s with nothing received from a link closes it.
                 if ((DateTime.UtcNow - x.LastReceived).TotalSeconds > 25) x.Cancel();
             }
+            // While nothing is coming in, the sender would take the quiet main link for dead: keep it alive.
+            if (t.state != InState.receiving) l.Main?.Send(WireMessage.Make(WireKind.ping, new PingHeader()));
 
             if (t.state == InState.receiving)
             {

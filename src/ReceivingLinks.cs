@@ -392,7 +392,7 @@ public sealed class ReceivingLinks
             // Deliver.
             var targets = r.hosts.Where(h => h != "127.0.0.1")
                 .Select(h => (h, port: (int)r.port, weight: NetworkInfo.IsPrivate(h) ? 2.0 : 6.0)).ToList();
-            var allow = WireMessage.Make(WireKind.pong, new EmptyHeader());
+            var allow = WireMessage.Make(WireKind.dropHello, new EmptyHeader());
             if (await Dialer.Race(targets, crypto, allow, true) is (var link, _, _))
                 Hold(link, (m, l) => OwnerHandle(id, m, l));
         });
@@ -448,7 +448,7 @@ public sealed class ReceivingLinks
         // The install ID shows whether the link was made by this copy.
         if (p.d is { } mine && mine == Prefs.InstallID)
             return "That’s your own receiving link: others use it to send files to you.";
-        if (App is not null) { App.DropTarget = new DropTarget(p, linkID); App.Select(AppModel.PaneKind.share); }
+        if (App is not null) { App.DropTarget = new DropTarget(p, linkID); App.Select(AppModel.PaneKind.NewTransfer); }
         return null;
     }
 

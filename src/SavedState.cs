@@ -162,8 +162,8 @@ public sealed class IncomingTransfer
     /// state do not.
     /// </summary>
     [JsonIgnore] public bool IsActive => accepted &&
-        (state == InState.transferring || state == InState.connecting ||
-         state == InState.waiting      || state == InState.queued);
+        (state == InState.receiving || state == InState.connecting ||
+         state == InState.waitingForSender || state == InState.queued);
 
     /// The link payload, parsed back out of the stored code.
     [JsonIgnore] public LinkPayload Payload => LinkPayload.FromCode(code);
@@ -187,7 +187,7 @@ public sealed class ReceiveBox
     /// <summary>
     /// The landing-page kind always shows this fixed title, and its name is ignored.
     /// </summary>
-    [JsonIgnore] public string Title => kind is BoxKind.landingPage ? "Permanent Receiving Link" : name;
+    [JsonIgnore] public string Title => kind is BoxKind.permanent ? "Permanent Receiving Link" : name;
 }
 
 /// The on-disk form of saved transfers.

@@ -49,6 +49,8 @@ namespace Fenroria
 
         public static void Delete() { try { File.Delete(Path); } catch { } }
 
+        public static void DeleteFile(string path) { try { File.Delete(path); } catch { } }
+
         // One named secret per file, in the same storage.
         public static string ReadFile(string path)
         {

@@ -430,7 +430,7 @@ public sealed class Sender {
 			var hosts = r.hosts.Where(h => h != "127.0.0.1")
 				.Select(h => (h, (int)r.port, NetworkInfo.IsPrivate(h) ? 2.0 : 6.0)).ToList();
 			var made = await Dialer.Race(hosts, crypto,
-				WireMessage.Make(WireKind.ping, new PingHeader { bulk = false }), keep: true);
+				WireMessage.Make(WireKind.ping, new PingHeader { bulk = false }), waitForReply: true);
 			if (made is { } found) Adopt(found.Item1);
 		});
 	}

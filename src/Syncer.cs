@@ -243,7 +243,7 @@ public sealed class Syncer
         peer.Dialing = true;
         peer.Retry?.Cancel();
         var hello = Hello();
-        _ = MainThread.Run(async () =>
+        MainThread.Run(async () =>
         {
             // Every other attempt can find a fresher address in the link file than the stored one.
             if (s.linkID is not null && peer.Attempts > 0 && peer.Attempts % 2 == 0)
@@ -287,7 +287,7 @@ public sealed class Syncer
             // a sender on this same computer also listens on loopback
             if (p.h.Contains("127.0.0.1")) add("127.0.0.1");
             // Checked again after the awaits: an inbound link may have attached meanwhile.
-            if (peer.Main is null && await Dialer.Race(list, crypto, hello, firstOnly: true) is { } won)
+            if (peer.Main is null && await Dialer.Race(list, crypto, hello, waitForReply: true) is { } won)
             {
                 var (link, host, port) = won;
                 if (!live.TryGetValue(id, out var now) || !ReferenceEquals(now, peer)) { link.Cancel(); return; } // the folder was paused or removed meanwhile
@@ -414,7 +414,7 @@ public sealed class Syncer
         var hosts = NetworkInfo.LinkHosts(app.PortMapper.PublicAddress).Where(h => h != "127.0.0.1").Reverse().ToList();
         var req = new CallbackRequest { share = Time.Upper(id), hosts = hosts, port = app.PortMapper.PublicPort ?? Prefs.Port, at = Time.Now };
         var owner = p.u;
-        _ = MainThread.Run(async () =>
+        MainThread.Run(async () =>
         {
             if (await app.Account.TryToken() is { } tok) await Callbacks.Post(req, owner, tok);
         });
@@ -426,7 +426,7 @@ public sealed class Syncer
     {
         // Only the sharing computer answers callbacks, and only for a folder it still has.
         if (!Guid.TryParse(r.share, out var id) || Find(id) is not { role: SyncRole.host } || Find(id).Crypto is not { } crypto) return;
-        _ = MainThread.Run(async () =>
+        MainThread.Run(async () =>
         {
             // Addresses are tried one after another, never in parallel. The first connection that
             // answers is kept and the rest aren't tried.
@@ -502,7 +502,7 @@ public sealed class Syncer
         for (var i = 0; i < missing; i++)
         {
             peer.Opening++;
-            _ = MainThread.Run(async () =>
+            MainThread.Run(async () =>
             {
                 var link = await Dialer.Attempt(host, peer.Port, crypto,
                     WireMessage.Make(WireKind.ping, new PingHeader { bulk = true, receiverID = Prefs.InstallID }), timeout: 5);
@@ -602,7 +602,7 @@ public sealed class Syncer
                 var host = link.RemoteHost is { } from && dial.hosts.Contains(from) ? from : dial.hosts.FirstOrDefault();
                 if (host is null) break;
                 // At most 64 dials, whatever count was asked for.
-                for (var i = 0; i < Math.Min(dial.count, 64); i++) _ = MainThread.Run(async () =>
+                for (var i = 0; i < Math.Min(dial.count, 64); i++) MainThread.Run(async () =>
                 {
                     var out2 = await Dialer.Attempt(host, dial.port, backCrypto,
                         WireMessage.Make(WireKind.ping, new PingHeader { bulk = true }), timeout: 5);
@@ -732,7 +732,7 @@ public sealed class Syncer
         // requests was.
         if (p.Scanning) { p.Rescan = (p.Rescan ?? false) || force; return; }
         p.Scanning = true; p.LastScan = DateTime.UtcNow;
-        _ = MainThread.Run(async () =>
+        MainThread.Run(async () =>
         {
             var local = await Task.Run(() => Scan(folder)); // walking a big folder is slow: keep the interface thread free
             p.Scanning = false;
@@ -1037,7 +1037,7 @@ public sealed class Syncer
         Keys.Set(null, id);
         var app = App;
         if (s.role == SyncRole.host && s.linkID is { } linkID && app is { } a && a.Account.IsVerified)
-            _ = MainThread.Run(async () => { if (await a.Account.TryToken() is { } tok) await Links.Remove(linkID, tok); });
+            MainThread.Run(async () => { if (await a.Account.TryToken() is { } tok) await Links.Remove(linkID, tok); });
         Shares.Remove(s);
         Statuses.Remove(id);
         Changed();

@@ -217,7 +217,7 @@ public static class HistoryWindow
         {
             string? how = AppModel.IncomingStatus(inMem);
             // In-progress states stay available; cancelled and failed ones are greyed.
-            return (how!, inMem.state is not (InState.cancelled or InState.failed));
+            return (how!, inMem.state is not (InState.stopped or InState.failed));
         }
         // The folder's existence is checked again on every refill.
         if (e.folder is not null && Directory.Exists(e.folder)) return (e.removed is null ? "In its folder" : "In its folder (removed from list)", true);

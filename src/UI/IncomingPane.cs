@@ -84,7 +84,7 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
                 // built.
                 var to = chosenFolder ?? Prefs.ReceiveFolder;
                 AcceptChosen(to);
-            }, primary: true, icon: "M11,4H13V16L18.5,10.5L19.92,11.92L12,19.84L4.08,11.92L5.5,10.5L11,16V4Z");
+            }, prominent: true, icon: "M11,4H13V16L18.5,10.5L19.92,11.92L12,19.84L4.08,11.92L5.5,10.5L11,16V4Z");
             var decline = Kit.Button("Decline", () => model.DeleteIncoming(id));
             stack.Children.Add(Kit.Card(Kit.Column(10,
                 Kit.Text("Accept these files?", 15, Avalonia.Media.FontWeight.SemiBold),
@@ -99,10 +99,10 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
                 progress, numbers));
 
             var buttons = Kit.Row(8);
-            if (t.state is InState.receiving or InState.queued or InState.needsHandshake)
+            if (t.state is InState.receiving or InState.queued or InState.connecting or InState.waitingForSender)
                 buttons.Children.Add(Kit.Button("Pause", () => { model.Receiver.Pause(id); model.Save(); }, icon: "M14,19H18V5H14M6,19H10V5H6V19Z"));
             if (t.state == InState.paused)
-                buttons.Children.Add(Kit.Button("Resume", () => { model.Receiver.Resume(id); model.Save(); }, primary: true, icon: "M8,5.14V19.14L19,12.14L8,5.14Z"));
+                buttons.Children.Add(Kit.Button("Resume", () => { model.Receiver.Resume(id); model.Save(); }, prominent: true, icon: "M8,5.14V19.14L19,12.14L8,5.14Z"));
             if (t.folder != null)
                 buttons.Children.Add(Kit.Button(OperatingSystem.IsWindows() ? "Show in Explorer" : "Show in Finder", () => AppModel.Reveal(t.folder), icon: "M10,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V8C22,6.89 21.1,6 20,6H12L10,4Z"));
             buttons.Children.Add(Kit.Button("Delete", () => model.DeleteIncoming(id), icon: "M6,19A2,2 0 0,0 8,21H16A2,2 0 0,0 18,19V7H6V19M8,9H16V19H8V9M15.5,4L14.5,3H9.5L8.5,4H5V6H19V4H15.5Z"));
@@ -118,9 +118,9 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
                 () => model.CopyHandler?.Invoke(t.linkID != null ? Links.WebURL(t.linkID) : t.code),
                 () => AppModel.Compose([], "Fwd: " + t.project + " from " + t.fromName, model.ForwardBody(t)),
                 () => model.CopyHandler?.Invoke(model.ForwardBody(t)),
-                more: "Copy Message",
+                label: "Copy Message",
                 size: 36,
-                uploadMore: t.linkID == null ? null : () => Dialogs.Push(window, title: t.project, [], list => model.PushIncoming(t.id, list))));
+                push: t.linkID == null ? null : () => Dialogs.Push(window, project: t.project, [], list => model.PushIncoming(t.id, list))));
         }
 
         if (t.files.Count > 0)

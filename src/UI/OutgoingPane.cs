@@ -139,8 +139,8 @@ public sealed class OutgoingPane : Pane
                 () => model.ComposeEmail(t),
                 () => model.CopyMessage(t),
                 "Copy Message",
-                height: 44,
-                edit: () => Dialogs.Push(window, t.project, t.recipients.ToList(), list => model.Push(t.id, list)));
+                size: 44,
+                push: () => Dialogs.Push(window, t.project, t.recipients.ToList(), list => model.Push(t.id, list)));
 
             stack.Children.Add(Kit.Card(
                 Kit.Row(36, Kit.CodeBadge(t.linkID), buttons), 14));

@@ -227,7 +227,7 @@ public sealed class SyncPane : Pane
             var shareButtons = Kit.ShareButtons(
                 () => model.CopyHandler?.Invoke(Links.WebURL(linkID)),
                 () => AppModel.Compose(s.recipients, s.hostName + " shared the folder " + s.name + " with you", model.SyncBody(s)),
-                () => model.CopyHandler?.Invoke(model.SyncBody(s)), copyLabel: "Copy Message", iconSize: 44);
+                () => model.CopyHandler?.Invoke(model.SyncBody(s)), label: "Copy Message", size: 44);
             root.Children.Add(Kit.Card(Kit.Row(36, Kit.CodeBadge(linkID, "Their code"), shareButtons)));
         }
 

@@ -97,7 +97,7 @@ namespace Fenroria.UI
                 Kit.Text("A new version of Fenroria is available", 15, FontWeight.SemiBold),
                 Kit.Text($"Version {latest.build} (you have {AppModel.Build}). Install it now? Fenroria restarts; transfers pick up where they left off.", 13, wrap: true),
                 Kit.Row(8,
-                    Kit.Button("Install and Restart", () => { dlg.Close(); MainThread.Run(Install); }, primary: true),
+                    Kit.Button("Install and Restart", () => { dlg.Close(); MainThread.Run(Install); }, prominent: true),
                     Kit.Button("Later", () => { Prefs.Set("skippedBuild", latest.build); dlg.Close(); })
                 ));
             ((Control)dlg.Content!).Margin = new Avalonia.Thickness(20);
