@@ -217,7 +217,7 @@ public sealed class Account
         if (refreshToken == null) throw new FenroriaException("Please sign in again.");
         var body = new StringContent($"grant_type=refresh_token&refresh_token={refreshToken}",
             Encoding.UTF8, "application/x-www-form-urlencoded");
-        var resp = await Cloud.Http.PostAsync("https://securetoken.googleapis.com/v1/token?key=YOUR_FIREBASE_API_KEY", body);
+        var resp = await Cloud.Http.PostAsync(AccountConfig.TokenURL + "?key=" + AccountConfig.ApiKey, body);
         var reply = JsonNode.Parse(await resp.Content.ReadAsStringAsync()) as JsonObject;
         var idTok = reply?["id_token"]?.GetValue<string>();
         // Any reply without an id_token ends here, including an unreadable body. The stage is left
@@ -303,7 +303,7 @@ public sealed class Account
     {
         var content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         var resp = await Cloud.Http.PostAsync(
-            "https://identitytoolkit.googleapis.com/v1/" + method + "?key=YOUR_FIREBASE_API_KEY", content);
+            AccountConfig.AuthBase + method + "?key=" + AccountConfig.ApiKey, content);
         var text = await resp.Content.ReadAsStringAsync();
         JsonObject reply;
         // A body that isn't a JSON object becomes an empty one, so a failed status then reports

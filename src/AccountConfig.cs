@@ -7,7 +7,11 @@ namespace Fenroria
         /// <summary>Firebase web API key: sign-in and the account database.</summary>
         public const string ApiKey = "YOUR_FIREBASE_API_KEY";
 
-        /// <summary>Realtime Database URL of that Firebase project.</summary>
-        public const string DatabaseURL = "https://accounts-database.example";
+        /// <summary>Realtime Database URL of that Firebase project; the databaseURL setting points it elsewhere.</summary>
+        public static string DatabaseURL => (Prefs.Get("databaseURL") ?? "https://project-rtdb.example").TrimEnd('/');
+
+        /// <summary>The sign-in service's base address (authBase) and its token renewal (tokenURL).</summary>
+        public static string AuthBase => Prefs.Get("authBase") ?? "https://identitytoolkit.googleapis.com/v1/";
+        public static string TokenURL => Prefs.Get("tokenURL") ?? "https://securetoken.googleapis.com/v1/token";
     }
 }

@@ -10,7 +10,7 @@ namespace Fenroria;
 public static class Cloud
 {
     /// The same project the other ways of sending use.
-    public static string Db => "https://project-rtdb.example";
+    public static string Db => AccountConfig.DatabaseURL;
 
     /// Appended to a path for a request or a listen. Without the ticket, this is the public room.
     public static string Url(string path, string token = null)
