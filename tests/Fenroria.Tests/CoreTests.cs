@@ -1,0 +1,82 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Xunit;
+
+namespace Fenroria.Tests;
+
+public class CoreTests
+{
+    /// <summary>The program's own loopback round trip: it sends a folder to itself over the network and exits 0.</summary>
+    [Fact]
+    public void SelfTestSendsAFolderToItself()
+    {
+        var src = Run.Sample();
+        var into = Run.Folder();
+        using var copy = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8591"),
+            ("FENRORIA_SELFTEST", src), ("FENRORIA_SELFTEST_OUT", into));
+        Assert.Equal(0, copy.WaitExit());
+        Assert.Contains("SELFTEST done", copy.Output);
+        Assert.Contains("sender state: done", copy.Output);
+        var got = Directory.GetDirectories(into).Single();
+        Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Run.Tree(got).Where(f => f.Key != "Transfer Info.txt").ToDictionary());
+    }
+
+    [Fact]
+    public void CodesAreFoundInWhatPeoplePaste()
+    {
+        var id = Links.NewID();
+        var pretty = Links.Pretty(id);
+        Assert.Matches("^[2-9A-Z]{4}-[2-9A-Z]{4}-[2-9A-Z]{4}$", pretty);
+        Assert.Equal(id, Links.IdIn(pretty.ToLowerInvariant()));
+        Assert.Equal(id, Links.IdIn(Links.WebURL(id) + "?utm=x"));
+        Assert.Equal(id, Links.IdIn("Here is the code: " + pretty + ". Thanks"));
+        // 0, 1, I, L and O are never in a code.
+        Assert.Null(Links.IdIn("ABCD-EFGH-IJKL"));
+        Assert.Null(Links.IdIn("ABCD-EFGH"));
+    }
+
+    [Fact]
+    public void ALinkCodeCarriesItsPayloadAndRefusesDamage()
+    {
+        var p = new LinkPayload { t = Guid.NewGuid(), p = 8460, s = WireCrypto.NewSecret(), n = "Ann", j = "Photos", h = ["10.0.0.5"] };
+        var back = LinkPayload.FromCode(p.Code);
+        Assert.NotNull(back);
+        Assert.True(back!.SameAs(p));
+        Assert.Equal(p.Crypto!.Key, back.Crypto!.Key);
+        Assert.Null(LinkPayload.FromCode("dl2:" + p.Code[4..]));
+        Assert.Null(LinkPayload.FromCode(p.Code[..20]));
+    }
+
+    [Fact]
+    public void WireFramesOpenOnlyWithTheirKeyAndAKnownKind()
+    {
+        var a = WireCrypto.FromSecret(Guid.NewGuid(), WireCrypto.NewSecret())!;
+        var sealedFrame = a.Seal(WireMessage.Make(WireKind.start, new ErrorHeader { message = "x" }, new byte[] { 1, 2, 3 }));
+        var opened = a.Open(sealedFrame.AsSpan(4));
+        Assert.Equal(WireKind.start, opened!.Kind);
+        Assert.Equal("x", opened.Decode<ErrorHeader>()!.message);
+        Assert.Equal(new byte[] { 1, 2, 3 }, opened.Payload.ToArray());
+
+        var other = WireCrypto.FromSecret(a.TransferID, WireCrypto.NewSecret())!;
+        Assert.Null(other.Open(sealedFrame.AsSpan(4)));
+        sealedFrame[^1] ^= 1;
+        Assert.Null(a.Open(sealedFrame.AsSpan(4)));
+        // A kind past dropHello is refused, so it can never be sent.
+        Assert.Null(WireMessage.Parse([21, 0, 0, 0, 0]));
+        Assert.Null(WireMessage.Parse([(byte)WireKind.hello, 0, 0, 0, 9]));
+    }
+
+    [Fact]
+    public void SavedStatesAreStoredByTheirNames()
+    {
+        var o = new JsonSerializerOptions(Json.Wire) { Converters = { new JsonStringEnumConverter() } };
+        var t = new IncomingTransfer { id = Guid.NewGuid(), state = InState.waitingForSender, accepted = true };
+        var text = JsonSerializer.Serialize(t, o);
+        Assert.Contains("\"waitingForSender\"", text);
+        var back = JsonSerializer.Deserialize<IncomingTransfer>(text, o)!;
+        Assert.True(back.IsActive);
+        back.state = InState.needsAccept;
+        Assert.False(back.IsActive);
+        Assert.Equal("Permanent Receiving Link", new ReceiveBox { kind = BoxKind.permanent, name = "ignored" }.Title);
+    }
+}
