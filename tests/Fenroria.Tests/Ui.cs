@@ -1,0 +1,74 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Fenroria.UI;
+
+[assembly: AvaloniaTestApplication(typeof(Fenroria.Tests.Ui))]
+
+namespace Fenroria.Tests;
+
+/// <summary>The program's own App under Avalonia's headless platform, and the window and model joined as App joins them.</summary>
+public static class Ui
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    /// <summary>The model and main window, made once for the run, signed in through the stand-in.</summary>
+    public static MainWindow Window()
+    {
+        MainThread.Use(a => Dispatcher.UIThread.Post(a));
+        if (App.Window is { } w) return w;
+        _ = StandIn.Server;
+        App.Model = new AppModel();
+        App.Model.NotifyHandler = (title, body, reveal) => App.Window?.Notify(title, body, reveal);
+        App.Model.Start();
+        App.Window = new MainWindow(App.Model);
+        App.Window.Show();
+        return App.Window;
+    }
+
+    public static async Task<bool> Until(Func<bool> done, double seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < end)
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            if (done()) return true;
+            await Task.Delay(50);
+        }
+        return done();
+    }
+
+    public static IEnumerable<T> All<T>(Visual root) => root.GetVisualDescendants().OfType<T>();
+
+    public static string Words(Control c) => c is TextBlock t ? t.Text ?? "" :
+        c is ContentControl { Content: string s } ? s : string.Join(" ", All<TextBlock>(c).Select(t => t.Text));
+
+    public static Button ButtonSaying(Visual root, string text) => All<Button>(root).First(b => Words(b).Contains(text));
+
+    public static Button ButtonWithTip(Visual root, string tip) => All<Button>(root).First(b => ToolTip.GetTip(b) as string == tip);
+
+    public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Files dropped on the New Transfer drop zone, as from a file manager.</summary>
+    public static void Drop(Visual root, params string[] paths)
+    {
+        var zone = All<Border>(root).First(DragDrop.GetAllowDrop);
+        var data = new DataObject();
+        data.Set(DataFormats.Files, paths.Select(p => DroppedFile(p)).ToList());
+#pragma warning disable CS0618
+        zone.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, zone, new Point(5, 5), KeyModifiers.None));
+#pragma warning restore CS0618
+    }
+
+    /// <summary>A local file as the platform hands it to a drop (its own file class is internal).</summary>
+    static IStorageItem DroppedFile(string path) =>
+        (IStorageItem)Activator.CreateInstance(typeof(IStorageFile).Assembly.GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!,
+            new FileInfo(path))!;
+}
