@@ -143,6 +143,8 @@ public sealed class Sender {
 		// Only a transfer that is still open is cancelled first. The cloud copy is forgotten
 		// either way.
 		if (t != null && t.state is not (OutState.done or OutState.cancelled)) Cancel(id);
+		// A delivered one's link stops working too, as its pane promises.
+		else if (t is { state: OutState.done }) App?.Unpublish(t);
 		if (t != null) App?.ForgetCloudCopy(t);
 		Transfers.RemoveAll(x => x.id == id);
 		OnChange?.Invoke();

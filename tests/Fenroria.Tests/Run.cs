@@ -28,13 +28,14 @@ static class Run
         readonly System.Text.StringBuilder output = new();
         public string Output { get { lock (output) return output.ToString(); } }
 
-        public Copy(params (string key, string value)[] env)
+        /// <summary>A null value leaves the variable out, though this process has it.</summary>
+        public Copy(params (string key, string? value)[] env)
         {
             var dll = Path.Combine(AppContext.BaseDirectory, "Fenroria.dll");
             var info = new ProcessStartInfo("dotnet", [dll]) { RedirectStandardOutput = true, RedirectStandardError = true };
             info.Environment["FENRORIA_HEADLESS"] = "1";
             info.Environment["FENRORIA_DEBUG"] = "1";
-            foreach (var (k, v) in env) info.Environment[k] = v;
+            foreach (var (k, v) in env) if (v == null) info.Environment.Remove(k); else info.Environment[k] = v;
             p = Process.Start(info)!;
             p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             p.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };

@@ -7,6 +7,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Fenroria.UI;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Fenroria.Tests.Ui))]
 
@@ -18,6 +19,9 @@ public static class Ui
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
+    /// <summary>Every notification the window was handed.</summary>
+    public static readonly List<string> Notes = new();
+
     /// <summary>The model and main window, made once for the run, signed in through the stand-in.</summary>
     public static MainWindow Window()
     {
@@ -25,7 +29,7 @@ public static class Ui
         if (App.Window is { } w) return w;
         _ = StandIn.Server;
         App.Model = new AppModel();
-        App.Model.NotifyHandler = (title, body, reveal) => App.Window?.Notify(title, body, reveal);
+        App.Model.NotifyHandler = (title, body, reveal) => { Notes.Add(title + " — " + body); App.Window?.Notify(title, body, reveal); };
         App.Model.Start();
         App.Window = new MainWindow(App.Model);
         App.Window.Show();
@@ -53,6 +57,32 @@ public static class Ui
     public static Button ButtonSaying(Visual root, string text) => All<Button>(root).First(b => Words(b).Contains(text));
 
     public static Button ButtonWithTip(Visual root, string tip) => All<Button>(root).First(b => ToolTip.GetTip(b) as string == tip);
+
+    /// <summary>A text box by the hint it shows while empty.</summary>
+    public static TextBox Box(Visual root, string hint) => All<TextBox>(root).First(t => t.Watermark as string == hint);
+
+    /// <summary>Signs the window's model in with a fresh account on the stand-in.</summary>
+    public static async Task SignIn(string name)
+    {
+        var (_, email, _) = StandIn.Account(name.Split(' ')[0].ToLowerInvariant() + Guid.NewGuid().ToString("N")[..6] + "@example.com");
+        await App.Model.Account.SignIn(email, "secret1", name);
+        Assert.True(App.Model.Account.IsVerified, App.Model.Account.Error);
+    }
+
+    /// <summary>Fills New Transfer, drops the files and sends it the given way; returns the transfer it made.</summary>
+    public static async Task<OutgoingTransfer> NewTransfer(string project, string way, params string[] paths)
+    {
+        var main = App.Window!;
+        App.Model.Select(AppModel.PaneKind.NewTransfer);
+        Assert.True(await Until(() => All<NewTransferPane>(main).Any()));
+        Box(main, "Your full name").Text = App.Model.Account.Name;
+        Box(main, NewTransferPane.DefaultProject).Text = project;
+        Drop(main, paths);
+        Click(ButtonSaying(main, way));
+        OutgoingTransfer? t = null;
+        Assert.True(await Until(() => (t = App.Model.Sender.Transfers.FirstOrDefault(x => x.project == project)) != null && App.Model.PaneID == t.id));
+        return t!;
+    }
 
     public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
