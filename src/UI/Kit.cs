@@ -58,7 +58,7 @@ public static class Kit
         foreach (var c in children)
         {
             c.VerticalAlignment = VerticalAlignment.Center;
-            p.Children.Add(c);
+            p.Children.Add(Free(c));
         }
         return p;
     }
@@ -66,7 +66,7 @@ public static class Kit
     public static StackPanel Column(double spacing, params Control[] children)
     {
         var p = new StackPanel { Orientation = Orientation.Vertical, Spacing = spacing };
-        p.Children.AddRange(children);
+        foreach (var c in children) p.Children.Add(Free(c));
         return p;
     }
 
@@ -75,6 +75,13 @@ public static class Kit
         Child = child, Background = CardBack, BorderBrush = Line, BorderThickness = new Thickness(1),
         CornerRadius = new CornerRadius(10), Padding = new Thickness(padding),
     };
+
+    /// <summary>A control kept across a pane's rebuilds, taken out of the panel it was in before.</summary>
+    static Control Free(Control c)
+    {
+        if (c.Parent is Avalonia.Controls.Panel old) old.Children.Remove(c);
+        return c;
+    }
 
     // ----- Buttons -------------------------------------------------------------------------------
 
@@ -148,7 +155,7 @@ public static class Kit
     public static Control EmailField(TextBox box, Window owner)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        grid.Children.Add(box);
+        grid.Children.Add(Free(box));
         var pick = IconButton("M12,4A4,4 0 0,1 16,8A4,4 0 0,1 12,12A4,4 0 0,1 8,8A4,4 0 0,1 12,4M12,14C16.42,14 20,15.79 20,18V20H4V18C4,15.79 7.58,14 12,14Z", "Contacts", () =>
         {
             var current = (box.Text ?? "").Split(new[] { ',', ';', ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -162,7 +169,7 @@ public static class Kit
     static Control WithMenu(TextBox box, string tip, Func<List<(string title, Action pick)>> items)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        grid.Children.Add(box);
+        grid.Children.Add(Free(box));
         Button? more = null;
         more = IconButton("M7,10L12,15L17,10H7Z", tip, () =>
         {

@@ -321,6 +321,7 @@ public sealed class NewTransferPane : Pane
             UpdateFiles();
         }, prominent: false);
         zoneHint = Kit.Text("Drop files or folders here. They go in the order listed; folders keep their structure.", 12.5, FontWeight.Normal, Kit.Secondary, true);
+        if (fileRows.Parent is ScrollViewer rowsOld) rowsOld.Content = null;
         zoneBox.Child = Kit.Column(10,
             zoneHint,
             Kit.Row(8, pickFiles, pickFolder, clearFiles),
@@ -343,6 +344,7 @@ public sealed class NewTransferPane : Pane
         if (methodNote.Parent is Panel mnOldPanel) mnOldPanel.Children.Remove(methodNote);
         stack.Children.Add(methodNote);
 
+        if (problem.Parent is Panel problemOld) problemOld.Children.Remove(problem);
         stack.Children.Add(problem);
 
         // With a drop target, send is replaced by a button carrying the owner's name, and only

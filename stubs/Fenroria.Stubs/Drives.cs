@@ -96,7 +96,8 @@ public sealed partial class Server
         {
             if (!gsessions.TryGetValue(sid, out var s)) { GoogleError(ctx, 404, "notFound", "Upload session not found"); return; }
             var body = Body(ctx);
-            var range = (ctx.Request.Headers["Content-Range"] ?? "").Replace("bytes ", "").Split('/');
+            // Without Content-Range, the body is the whole file in one request.
+            var range = (ctx.Request.Headers["Content-Range"] ?? $"bytes 0-{body.Length - 1}/{body.Length}").Replace("bytes ", "").Split('/');
             var total = long.Parse(range[1]);
             var have = File.Exists(s.file) ? new FileInfo(s.file).Length : 0;
             if (range[0] != "*")

@@ -46,7 +46,13 @@ static class Run
         /// <summary>Waits until the output holds the text, or the process ends, or the time runs out.</summary>
         public bool WaitFor(string text, double seconds = 60) => Until(() => Output.Contains(text), seconds);
 
-        public int WaitExit(double seconds = 120) { p.WaitForExit(TimeSpan.FromSeconds(seconds)); return p.HasExited ? p.ExitCode : -1; }
+        /// <summary>The exit code once the process and its output have ended, or -1 when the time runs out.</summary>
+        public int WaitExit(double seconds = 120)
+        {
+            if (!p.WaitForExit(TimeSpan.FromSeconds(seconds))) return -1;
+            p.WaitForExit();
+            return p.ExitCode;
+        }
 
         public void Dispose() { try { p.Kill(true); p.WaitForExit(5000); } catch { } }
     }

@@ -6,6 +6,9 @@ namespace Fenroria.Tests;
 /// <summary>Copies of the program that reach each other and the clouds through the stand-in.</summary>
 public class ServerTests
 {
+    /// <summary>A stand-in of these tests' own, so that what other tests put in its clouds doesn't mix with theirs.</summary>
+    static readonly Lazy<Stubs.Server> clouds = new(() => new Stubs.Server(8710, Run.Folder()));
+
     static (string, string)[] Copy(string home, string port, string uid, params (string, string)[] more) =>
         new[] { ("FENRORIA_HOME", home), ("FENRORIA_PORT", port), ("FENRORIA_TEST_UID", uid) }.Concat(more).ToArray();
 
@@ -51,20 +54,20 @@ public class ServerTests
     [InlineData("g", "google", 8661)]
     public void AHostedDropGoesIntoTheOwnersConnectedCloud(string provider, string folder, int port)
     {
-        var (src, box, ownerHome) = (Run.Sample(), Run.Folder(), StandIn.Home());
+        var (src, box, ownerHome) = (Run.Sample(), Run.Folder(), StandIn.Home(at: clouds.Value));
         var code = Path.Combine(Run.Folder(), "box.txt");
         var owner = Copy(ownerHome, port.ToString(), "owner" + provider, ("FENRORIA_DROP_OWNER", box), ("FENRORIA_DROP_CODE", code),
             ("FENRORIA_BOX_CLOUD", provider), ("FENRORIA_HOSTED_KEEP_SECONDS", "1"), ("PATH", StandIn.Browser()));
         using (var first = new Run.Copy(owner))
         {
             Assert.True(first.WaitFor("drop owner ready"), first.Output);
-            Assert.Contains("owner signed in as " + StandIn.Server.CloudUser, first.Output);
-            using var sender = new Run.Copy(Copy(StandIn.Home(), (port + 1).ToString(), "sender" + provider,
+            Assert.Contains("owner signed in as " + clouds.Value.CloudUser, first.Output);
+            using var sender = new Run.Copy(Copy(StandIn.Home(at: clouds.Value), (port + 1).ToString(), "sender" + provider,
                 ("FENRORIA_DROP_SEND", src), ("FENRORIA_DROP_CODE", code), ("FENRORIA_DROP_HOSTED", "1")));
             Assert.True(sender.WaitFor("Delivered: Dropped files", 90), sender.Output + first.Output);
         }
         Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Received(box));
-        var stored = Path.Combine(StandIn.Server.Data, folder);
+        var stored = Path.Combine(clouds.Value.Data, folder);
         Assert.Contains(Directory.GetFiles(stored, "*", SearchOption.AllDirectories), f => new FileInfo(f).Length > 3_000_000);
         // Started again past the keep time, the owner deletes the upload from its account.
         Thread.Sleep(1500);

@@ -45,11 +45,11 @@ static class StandIn
     };
 
     /// <summary>A data folder for another copy, its prefs pointing at the stand-in, optionally signed in.</summary>
-    public static string Home((string uid, string email, string refresh)? account = null, string name = "Someone")
+    public static string Home((string uid, string email, string refresh)? account = null, string name = "Someone", Server? at = null)
     {
         var home = Run.Folder();
         var prefs = new JsonObject();
-        foreach (var (k, v) in Prefs(Server)) prefs[k] = v;
+        foreach (var (k, v) in Prefs(at ?? Server)) prefs[k] = v;
         if (account is { } a)
         {
             prefs["account"] = new JsonObject { ["name"] = name, ["email"] = a.email, ["uid"] = a.uid, ["verified"] = true };

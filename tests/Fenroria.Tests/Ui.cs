@@ -70,11 +70,12 @@ public static class Ui
     }
 
     /// <summary>Fills New Transfer, drops the files and sends it the given way; returns the transfer it made.</summary>
-    public static async Task<OutgoingTransfer> NewTransfer(string project, string way, params string[] paths)
+    public static async Task<OutgoingTransfer> NewTransfer(string project, string way, string method, params string[] paths)
     {
         var main = App.Window!;
         App.Model.Select(AppModel.PaneKind.NewTransfer);
-        Assert.True(await Until(() => All<NewTransferPane>(main).Any()));
+        Assert.True(await Until(() => All<NewTransferPane>(main).Any() && All<Button>(main).Any(b => Words(b).Contains(method))));
+        Click(ButtonSaying(main, method));
         Box(main, "Your full name").Text = App.Model.Account.Name;
         Box(main, NewTransferPane.DefaultProject).Text = project;
         Drop(main, paths);

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Fenroria.UI;
 using Xunit;
@@ -77,7 +78,7 @@ public class UiJobTests
         var main = Window();
         await SignIn("Ann Lee");
         var src = Run.Sample();
-        var t = await NewTransfer("Photos", "Copy Link", src);
+        var t = await NewTransfer("Photos", "Copy Link", "Peer to Peer", src);
         var pretty = Links.Pretty(t.linkID);
         Assert.True(await Until(() => All<OutgoingPane>(main).Any() && All<SelectableTextBlock>(main).Any(x => x.Text == pretty)));
 
@@ -114,5 +115,110 @@ public class UiJobTests
         Assert.Null(await model.Publish(t));
         Assert.Null(await model.Push(t.id, [bob.email]));
         Assert.True(await Until(() => receiver.Output.Contains("Ann Lee is sending you a package"), 60), receiver.Output);
+    }
+
+    /// <summary>Opens a copy that downloads the code into a folder, and waits for it.</summary>
+    static string lastReceiver = "";
+
+    static async Task<string> Receive(string pretty, string port, string home)
+    {
+        var code = Path.Combine(Run.Folder(), "code.txt");
+        File.WriteAllText(code, pretty);
+        var into = Run.Folder();
+        using var receiver = new Run.Copy(("FENRORIA_HOME", home), ("FENRORIA_PORT", port), ("FENRORIA_OPEN", code), ("FENRORIA_ACCEPT_INTO", into));
+        Assert.True(await Until(() => receiver.Output.Contains("RECEIVED done: " + into), 90), receiver.Output);
+        lastReceiver = receiver.Output;
+        return into;
+    }
+
+    [AvaloniaFact]
+    public async Task CloudsConnectInSettingsAndCarryPackagesOrSayTheyDontFit()
+    {
+        var main = Window();
+        await SignIn("Ann Lee");
+        var model = App.Model;
+        Environment.SetEnvironmentVariable("PATH", StandIn.Browser());
+        Dialogs.Settings(main, model);
+        Window? settings = null;
+        Assert.True(await Until(() => (settings = main.OwnedWindows.FirstOrDefault(w => w.Title == "Settings")) != null));
+        Click(ButtonSaying(settings!, "Connect…"));
+        Assert.True(await Until(() => model.Clouds.Google.IsConnected && All<TextBlock>(settings!).Any(t => t.Text == StandIn.Server.CloudUser)));
+        Click(ButtonSaying(settings!, "Connect…"));
+        Assert.True(await Until(() => model.Clouds.Dropbox.IsConnected && All<Button>(settings!).Count(b => Words(b) == "Disconnect") == 2));
+        Click(All<Button>(settings!).Last(b => Words(b) == "Disconnect"));
+        Assert.True(await Until(() => !model.Clouds.Dropbox.IsConnected));
+        Click(ButtonSaying(settings!, "Connect…"));
+        Assert.True(await Until(() => model.Clouds.Dropbox.IsConnected));
+        settings!.Close();
+
+        // Each cloud carries a package to a copy that downloads it from there.
+        var receiverHome = StandIn.Home(StandIn.Account("bob" + Guid.NewGuid().ToString("N")[..6] + "@example.com"), "Bob");
+        foreach (var (method, port) in new[] { ("Google Drive", "8691"), ("Dropbox", "8692") })
+        {
+            var src = Run.Sample();
+            var t = await NewTransfer("Via " + method, "Copy Link", method, src);
+            Assert.True(await Until(() => t.cloud?.Ready == true && t.linkID != null
+                && Task.Run(() => Links.Lookup(t.linkID)).Result.Item2?.o != null), t.cloud?.problem);
+            var into = await Receive(Links.Pretty(t.linkID), port, receiverHome);
+            Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Received(into));
+            Assert.True(await Until(() => Notes.Any(n => n.StartsWith("Delivered: Via " + method) && n.EndsWith("from " + method + "."))), lastReceiver);
+        }
+
+        // A package larger than the free space stops, and goes peer to peer instead.
+        var quota = StandIn.Server.Quota;
+        StandIn.Server.Quota = 1000;
+        try
+        {
+            var src = Run.Sample();
+            var big = await NewTransfer("Too big", "Copy Link", "Google Drive", src);
+            Assert.True(await Until(() => big.cloud?.problem?.Contains("isn’t room") == true && All<TextBlock>(main).Any(x => x.Text?.Contains("isn’t room") == true)));
+            Click(ButtonSaying(main, "Send Peer to Peer Instead"));
+            Assert.True(await Until(() => big.cloud == null && Task.Run(() => Links.Lookup(big.linkID)).Result.Item1 == Links.LookupResult.Found));
+            Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Received(await Receive(Links.Pretty(big.linkID), "8693", StandIn.Home())));
+        }
+        finally { StandIn.Server.Quota = quota; }
+    }
+
+    [AvaloniaFact]
+    public async Task CheckForUpdatesSaysUpToDateOrOffersTheNewerBuild()
+    {
+        var main = Window();
+        _ = StandIn.Server;
+        async Task<Window> Answer(string build, string title)
+        {
+            File.WriteAllText(Path.Combine(StandIn.Site, "version-windows.json"), "{\"build\":\"" + build + "\"}");
+            Updater.Check(false);
+            Window? w = null;
+            Assert.True(await Until(() => (w = main.OwnedWindows.FirstOrDefault(x => x.Title == title)) != null));
+            w!.Close();
+            return w;
+        }
+        await Answer(AppModel.Build, "Fenroria is up to date");
+        var offer = await Answer("9999.1", "Update");
+        Assert.Contains(All<TextBlock>(offer), t => t.Text?.StartsWith("Version 9999.1") == true);
+    }
+
+    [AvaloniaFact]
+    public async Task TheWindowsMenuOpensEachDialogAndHistoryShowsAPackageInTheWindow()
+    {
+        var main = Window();
+        var menu = All<MenuItem>(main).First(m => m.Header as string == "_Fenroria").Items.Cast<MenuItem>().ToList();
+        void Run(string item) => menu.First(m => m.Header as string == item).Command!.Execute(null);
+        foreach (var (item, title) in new[] { ("Receive…", "Receive"), ("Sync Folder…", "Sync Folder"), ("Receiving Links…", "Receiving Links"), ("Account…", "Account") })
+        {
+            Run(item);
+            Window? w = null;
+            Assert.True(await Until(() => (w = main.OwnedWindows.FirstOrDefault(x => x.Title == title)) != null), item);
+            w!.Close();
+        }
+        var t = App.Model.Sender.Create("Ann", "", null, "In history", "", [], AppModel.Expand([Fenroria.Tests.Run.Sample(1000)]));
+        History.Update(App.Model.Sender.Transfers, App.Model.Receiver.Transfers);
+        Run("Package History…");
+        var history = (Window)typeof(HistoryWindow).GetField("open", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        Assert.True(await Until(() => All<TextBlock>(history).Any(x => x.Text == "In history")));
+        var row = All<TextBlock>(history).First(x => x.Text == "In history").FindAncestorOfType<Border>()!;
+        row.RaiseEvent(new Avalonia.Input.TappedEventArgs(Avalonia.Input.Gestures.DoubleTappedEvent, null!));
+        Assert.True(await Until(() => App.Model.PaneID == t.id && All<OutgoingPane>(main).Any()));
+        history.Close();
     }
 }
