@@ -35,7 +35,7 @@ public sealed class MainWindow : Window
     {
         this.model = model;
         Title = "Fenroria";
-        Width = 1040; Height = 720; MinWidth = 760; MinHeight = 520;
+        Width = 1100; Height = 720; MinWidth = 760; MinHeight = 520;
         Icon = new WindowIcon(Kit.AppIcon());
         Background = Kit.WindowBack;
         newTransfer = new NewTransferPane(model, this);

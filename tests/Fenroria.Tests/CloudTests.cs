@@ -34,18 +34,29 @@ public class CloudTests
         Assert.True(again.WaitFor("Delivered: Send test"), again.Output);
     }
 
-    [Fact]
-    public void ACopyWhoseCloudFolderVanishedComesPeerToPeer()
+    /// <summary>A cloud copy that can't be used — its folder vanished, or its list of files is another package's — comes from the sender's computer instead.</summary>
+    [Theory]
+    [InlineData("vanished", "8611", "cloud copy failed")]
+    [InlineData("foreign list", "8613", "doesn’t match this transfer")]
+    public void AnUnusableCloudCopyComesPeerToPeer(string spoiled, string port, string said)
     {
         var (src, cloud, cb) = (Run.Sample(), Run.Folder(), Run.Folder());
         var code = Path.Combine(Run.Folder(), "code.txt");
-        using var sender = new Run.Copy(Side(cloud, cb, Run.Folder(), "8611", "alice", ("FENRORIA_SEND", src), ("FENRORIA_SEND_CODE", code)));
+        using var sender = new Run.Copy(Side(cloud, cb, Run.Folder(), port, "alice", ("FENRORIA_SEND", src), ("FENRORIA_SEND_CODE", code)));
         Assert.True(Run.Until(() => File.Exists(code)), sender.Output);
-        foreach (var d in Directory.GetDirectories(cloud)) Directory.Delete(d, true);
+        if (spoiled == "vanished") foreach (var d in Directory.GetDirectories(cloud)) Directory.Delete(d, true);
+        else
+        {
+            var key = LinkPayload.FromCode(File.ReadAllText(code))!.Crypto!.Key;
+            var file = Directory.GetFiles(cloud, "manifest.dlc", SearchOption.AllDirectories).Single();
+            var list = Json.Decode<CloudManifest>(CloudSeal.Open(File.ReadAllBytes(file), key, CloudSeal.ManifestAad)!)!;
+            list.header.transferID = Guid.NewGuid();
+            File.WriteAllBytes(file, CloudSeal.Seal(Json.Encode(list), key, CloudSeal.ManifestAad));
+        }
         var into = Run.Folder();
-        using var receiver = new Run.Copy(Side(cloud, cb, Run.Folder(), "8612", "bob", ("FENRORIA_OPEN", code), ("FENRORIA_ACCEPT_INTO", into)));
+        using var receiver = new Run.Copy(Side(cloud, cb, Run.Folder(), (int.Parse(port) + 1).ToString(), "bob", ("FENRORIA_OPEN", code), ("FENRORIA_ACCEPT_INTO", into)));
         Assert.True(receiver.WaitFor("RECEIVED done"), receiver.Output);
-        Assert.Contains("cloud copy failed", receiver.Output);
+        Assert.Contains(said, receiver.Output);
         Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Run.Tree(Directory.GetDirectories(into).Single()).Where(f => f.Key != "Transfer Info.txt").ToDictionary());
     }
 
