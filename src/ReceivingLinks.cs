@@ -127,12 +127,22 @@ public sealed class ReceivingLinks
                 // before MakeFolder would drop any entry that another request saved in the
                 // meantime.
                 folders = HostedFolders;
-                // The key is the upper-case transfer ID, the same form used by the lookups in Mint
-                // and HostedArrived.
-                folders[Time.Upper(req.t)] = $"{CloudProviders.Code(p)}|{folder}|{Time.Upper(b.id)}";
-                HostedFolders = folders;
-                app.Notify("Incoming to your " + CloudProviders.Title(p) + ": " + req.j,
-                    $"{req.n} is uploading {req.f} file{(req.f == 1 ? "" : "s")} ({Format.Bytes(req.b)}). It downloads here when it’s up.");
+                // Another request of the same sender's may have made its folder meanwhile: that one
+                // is kept, so the whole upload lands, and is later deleted, in one folder.
+                if (folders.TryGetValue(Time.Upper(req.t), out var made) && made.Split('|').ElementAtOrDefault(1) is { } first)
+                {
+                    await CloudUpload.DeleteFolder(p, folder, token);
+                    folder = first;
+                }
+                else
+                {
+                    // The key is the upper-case transfer ID, the same form used by the lookups in Mint
+                    // and HostedArrived.
+                    folders[Time.Upper(req.t)] = $"{CloudProviders.Code(p)}|{folder}|{Time.Upper(b.id)}";
+                    HostedFolders = folders;
+                    app.Notify("Incoming to your " + CloudProviders.Title(p) + ": " + req.j,
+                        $"{req.n} is uploading {req.f} file{(req.f == 1 ? "" : "s")} ({Format.Bytes(req.b)}). It downloads here when it’s up.");
+                }
             }
             var reply = new HostedReply { ok = true, days = CloudPrefs.KeepDays };
             var locs = new Dictionary<string, string>();
