@@ -21,6 +21,38 @@ public class CoreTests
         Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Run.Tree(got).Where(f => f.Key != "Transfer Info.txt").ToDictionary());
     }
 
+    /// <summary>A shared folder reaches the guest that opens its code, and a file added later follows it.</summary>
+    [Fact]
+    public void AFolderSyncsToAGuestAndKeepsSyncing()
+    {
+        var (share, into, code) = (Path.GetDirectoryName(Run.Sample())!, Run.Folder(), Path.Combine(Run.Folder(), "sync.txt"));
+        using var host = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8592"),
+            ("FENRORIA_SYNC_HOST", share), ("FENRORIA_SYNC_CODE", code));
+        Assert.True(host.WaitFor("sync host ready"), host.Output);
+        using var guest = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8593"),
+            ("FENRORIA_SYNC_GUEST", code), ("FENRORIA_SYNC_OUT", into));
+        string Mirror() => Path.Combine(into, Path.GetFileName(share));
+        bool Same() => Directory.Exists(Mirror()) && Run.Tree(share).Count == Run.Tree(Mirror()).Count
+                       && Run.Tree(share).All(f => Run.Tree(Mirror()).TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
+        Assert.True(Run.Until(Same), guest.Output);
+        File.WriteAllText(Path.Combine(share, "later.txt"), "added later");
+        Assert.True(Run.Until(Same), guest.Output);
+    }
+
+    /// <summary>Files sent to a receiving link land in the link's folder, straight from the sender.</summary>
+    [Fact]
+    public void FilesDroppedOnAReceivingLinkLandInItsFolder()
+    {
+        var (src, box, code) = (Run.Sample(), Run.Folder(), Path.Combine(Run.Folder(), "box.txt"));
+        using var owner = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8594"), ("FENRORIA_TEST_UID", "owner"),
+            ("FENRORIA_DROP_OWNER", box), ("FENRORIA_DROP_CODE", code));
+        Assert.True(owner.WaitFor("drop owner ready"), owner.Output);
+        using var sender = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8595"), ("FENRORIA_TEST_UID", "sender"),
+            ("FENRORIA_DROP_SEND", src), ("FENRORIA_DROP_CODE", code));
+        Assert.True(sender.WaitFor("Delivered: Dropped files"), sender.Output + owner.Output);
+        Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Run.Tree(Directory.GetDirectories(box).Single()).Where(f => f.Key != "Transfer Info.txt").ToDictionary());
+    }
+
     [Fact]
     public void CodesAreFoundInWhatPeoplePaste()
     {
