@@ -83,7 +83,7 @@ public class UiJobTests
         Assert.True(await Until(() => All<OutgoingPane>(main).Any() && All<SelectableTextBlock>(main).Any(x => x.Text == pretty)));
 
         var code = Path.Combine(Run.Folder(), "code.txt");
-        File.WriteAllText(code, pretty);
+        File.WriteAllText(code, "Here it is: " + Links.WebURL(t.linkID));
         var into = Run.Folder();
         using var receiver = new Run.Copy(("FENRORIA_HOME", StandIn.Home()), ("FENRORIA_PORT", "8681"),
             ("FENRORIA_OPEN", code), ("FENRORIA_ACCEPT_INTO", into), ("FENRORIA_ACCEPT_SKIP", "0"));
