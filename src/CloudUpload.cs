@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Fenroria;
@@ -309,17 +308,16 @@ public static class CloudUpload
                     "application/octet-stream", cancel);
                 var session = started?["session_id"]?.GetValue<string>() ?? throw new CloudException("Dropbox wouldn’t start an upload");
                 Sent();
-                long offset = handed;
                 for (var data = Next(); ; data = Next())
                 {
-                    var cursor = new JsonObject { ["session_id"] = session, ["offset"] = offset };
+                    // The session holds everything handed out before this stretch.
+                    var cursor = new JsonObject { ["session_id"] = session, ["offset"] = handed - data.Length };
                     var done = handed >= sealedTotal;
                     JsonObject arg = done
                         ? new JsonObject { ["cursor"] = cursor, ["commit"] = new JsonObject { ["path"] = dest, ["mode"] = "overwrite", ["mute"] = true } }
                         : new JsonObject { ["cursor"] = cursor, ["close"] = false };
                     await CloudHTTP.Json(content + (done ? "finish" : "append_v2"), HttpMethod.Post, await token(), null, data,
                         new Dictionary<string, string> { ["Dropbox-API-Arg"] = CloudHTTP.Arg(arg) }, "application/octet-stream", cancel);
-                    offset += data.Length;
                     Sent();
                     if (done) break;
                 }

@@ -217,7 +217,9 @@ public static class Kit
         var bmp = new RenderTargetBitmap(new PixelSize(64, 64));
         using (var ctx = bmp.CreateDrawingContext())
         {
-            ctx.DrawRectangle(Accent, null, new RoundedRect(new Rect(variant == 0 ? 2 : 0, variant == 0 ? 2 : 0, variant == 0 ? 60 : 64, variant == 0 ? 60 : 64), 14));
+            // The full icon keeps a small margin; the tray's fills its square.
+            var inset = variant == 0 ? 2 : 0;
+            ctx.DrawRectangle(Accent, null, new RoundedRect(new Rect(inset, inset, 64 - 2 * inset, 64 - 2 * inset), 14));
             // A paper plane: what Fenroria does.
             using (ctx.PushTransform(Matrix.CreateScale(1.8, 1.8) * Matrix.CreateTranslation(10.4, 10.4)))
                 ctx.DrawGeometry(Brushes.White, null, StreamGeometry.Parse(PushPath));
