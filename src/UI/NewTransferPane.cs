@@ -138,11 +138,11 @@ public sealed class NewTransferPane : Pane
     }
 
     /// <summary>
-    /// A change in sign-in stage, drop target, cloud connections, the resolved cloud account or the
-    /// hosted checkbox yields a different string.
+    /// A change in sign-in stage, drop target or its cloud, cloud connections, the resolved cloud
+    /// account or the hosted checkbox yields a different string.
     /// </summary>
     protected override string Signature() =>
-        $"{model.Account.CurrentStage}{model.DropTarget?.Payload.t}" +
+        $"{model.Account.CurrentStage}{model.DropTarget?.Payload.t}{model.DropTarget?.Payload.r}" +
         $"{model.Clouds.Google.IsConnected}{model.Clouds.Dropbox.IsConnected}" +
         $"{CloudAccount?.Email}{hostedOn}";
 
