@@ -57,6 +57,7 @@ public sealed class Syncer
         public Dictionary<string, FileState> LocalList;
         public Dictionary<string, FileState> SentList;
         public bool Scanning;
+        public bool Stopped;                // the other side's stopped word, which comes on every link, was handled
         public bool? Rescan;
         public Job Job;
         public int Pieces;
@@ -534,6 +535,7 @@ public sealed class Syncer
             // With no list from the other side, Plan does nothing until a new connection sends
             // one.
             peer.RemoteList = null; // the next connection sends its list afresh
+            peer.Stopped = false;
             SetStatus(id, s => s.Connected = false);
             if (Find(id) is { } st)
             {
@@ -610,7 +612,12 @@ public sealed class Syncer
                 });
                 break;
             case WireKind.stopped:
+                // Only the first of the words counts. A pause leaves this side as it is: the links
+                // close, and the guest dials again until the other side resumes.
+                if (s.paused || peer.Stopped) break;
+                peer.Stopped = true;
                 var who = s.peerName ?? "The other person";
+                if (m.Decode<StoppedHeader>()?.paused == true) { App?.Notify("Folder sync paused", $"{who} paused syncing “{s.name}”. It carries on when they resume."); break; }
                 App?.Notify("Folder sync stopped", $"{who} stopped syncing “{s.name}”. Your copy stays as it is.");
                 Pause(id, notify: false);
                 SetStatus(id, st => st.Text = $"Stopped by {who}. Your copy stays as it is.");
@@ -1006,7 +1013,7 @@ public sealed class Syncer
         if (Find(id) is not { } s) return;
         s.paused = true;
         if (notify && live.TryGetValue(id, out var peer))
-            foreach (var l in peer.Links) l.Send(WireMessage.Make(WireKind.stopped, new StoppedHeader { bySender = s.role == SyncRole.host, name = App?.DisplayName }));
+            foreach (var l in peer.Links) l.Send(WireMessage.Make(WireKind.stopped, new StoppedHeader { bySender = s.role == SyncRole.host, name = App?.DisplayName, paused = true }));
         Teardown(id);
         // With the key gone, connections for this folder aren't taken.
         Keys.Set(null, id); // no connections are taken for it while paused

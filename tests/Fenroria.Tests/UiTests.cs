@@ -63,6 +63,21 @@ public class UiTests
         Assert.True(await Until(() => All<NewTransferPane>(main).Any()));
         Assert.Null(model.PaneID);
     }
+
+    [AvaloniaFact]
+    public async Task ReopeningAReceivingLinkWhoseCloudChangedShowsTheUploadChoiceOnlyForACloud()
+    {
+        var main = Window();
+        var model = App.Model;
+        bool Choice() => All<CheckBox>(main).Any(c => (c.Content as string)?.StartsWith("Upload to Cy") == true);
+        var t = Guid.NewGuid();
+        Assert.Null(model.Links.Open(new LinkPayload { t = t, n = "Cy", r = "g" }, "link1"));
+        Assert.True(await Until(() => All<NewTransferPane>(main).Any() && Choice()));
+        Assert.Null(model.Links.Open(new LinkPayload { t = t, n = "Cy" }, "link1"));
+        Assert.True(await Until(() => !Choice()));
+        model.DropTarget = null;
+        model.Changed();
+    }
 }
 
 /// <summary>Whole jobs through the window, with other copies of the program and the stand-in.</summary>
@@ -115,6 +130,49 @@ public class UiJobTests
         Assert.Null(await model.Publish(t));
         Assert.Null(await model.Push(t.id, [bob.email]));
         Assert.True(await Until(() => receiver.Output.Contains("Ann Lee is sending you a package"), 60), receiver.Output);
+    }
+
+    [AvaloniaFact]
+    public async Task ASyncedFolderCarriesOnWhenEitherSidePausesAndResumes()
+    {
+        Window();
+        var syncer = App.Model.Syncer;
+        // This copy pauses and resumes, and the next change on the host reaches the guest; then it removes
+        // the folder, and the other copy is told once.
+        async Task PauseResumeAndRemove(Guid id, Run.Copy other, string share, string into)
+        {
+            var mirror = Path.Combine(into, Path.GetFileName(share));
+            bool Same() => Directory.Exists(mirror) && Run.Tree(share).Count == Run.Tree(mirror).Count
+                           && Run.Tree(share).All(f => Run.Tree(mirror).TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
+            int Told(string what) => other.Output.Split("notify: Folder sync " + what).Length - 1;
+            Assert.True(await Until(Same), other.Output);
+            syncer.Pause(id, true);
+            // The word can be lost as the links close; the other side then only sees them go.
+            await Until(() => Told("paused") > 0, 5);
+            syncer.Resume(id);
+            File.WriteAllText(Path.Combine(share, "later.txt"), "after the pause");
+            Assert.True(await Until(Same), other.Output);
+            syncer.Remove(id);
+            Assert.True(await Until(() => Told("stopped") > 0), other.Output);
+            await Until(() => Told("stopped") > 1, 3);
+            Assert.True(Told("paused") <= 1 && Told("stopped") == 1, other.Output);
+        }
+
+        var (share, code) = (Path.GetDirectoryName(Run.Sample(1000))!, Path.Combine(Run.Folder(), "sync.txt"));
+        var hosted = syncer.Create(share, false, "Ann", "", []);
+        File.WriteAllText(code, syncer.Payload(hosted).Code);
+        var into = Run.Folder();
+        using (var guest = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8694"), ("FENRORIA_SYNC_GUEST", code), ("FENRORIA_SYNC_OUT", into)))
+            await PauseResumeAndRemove(hosted.id, guest, share, into);
+
+        (share, code, into) = (Path.GetDirectoryName(Run.Sample(1000))!, Path.Combine(Run.Folder(), "sync.txt"), Run.Folder());
+        using var host = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8695"), ("FENRORIA_SYNC_HOST", share), ("FENRORIA_SYNC_CODE", code));
+        Assert.True(await Until(() => host.Output.Contains("sync host ready")), host.Output);
+        var link = LinkPayload.FromCode(File.ReadAllText(code));
+        Assert.Null(syncer.Open(link, null));
+        Assert.True(await Until(() => syncer.Shares.Single(x => x.id == link.t).peerName != null), host.Output);
+        syncer.Accept(link.t, into);
+        await PauseResumeAndRemove(link.t, host, share, into);
     }
 
     /// <summary>Opens a copy that downloads the code into a folder, and waits for it.</summary>
