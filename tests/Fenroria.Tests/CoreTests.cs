@@ -31,9 +31,7 @@ public class CoreTests
         Assert.True(host.WaitFor("sync host ready"), host.Output);
         using var guest = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8593"),
             ("FENRORIA_SYNC_GUEST", code), ("FENRORIA_SYNC_OUT", into));
-        string Mirror() => Path.Combine(into, Path.GetFileName(share));
-        bool Same() => Directory.Exists(Mirror()) && Run.Tree(share).Count == Run.Tree(Mirror()).Count
-                       && Run.Tree(share).All(f => Run.Tree(Mirror()).TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
+        bool Same() => Run.Mirrors(share, into);
         Assert.True(Run.Until(Same), guest.Output);
         File.WriteAllText(Path.Combine(share, "later.txt"), "added later");
         Assert.True(Run.Until(Same), guest.Output);

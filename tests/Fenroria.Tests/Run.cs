@@ -69,6 +69,14 @@ static class Run
         Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
             .ToDictionary(f => Path.GetRelativePath(dir, f), File.ReadAllBytes);
 
+    /// <summary>True once the synced copy of a shared folder, inside the guest's folder, holds the same files.</summary>
+    public static bool Mirrors(string share, string into)
+    {
+        var mirror = Path.Combine(into, Path.GetFileName(share));
+        return Directory.Exists(mirror) && Tree(share).Count == Tree(mirror).Count
+               && Tree(share).All(f => Tree(mirror).TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
+    }
+
     public static string Sample(int bigBytes = 3_000_000)
     {
         var d = Folder();

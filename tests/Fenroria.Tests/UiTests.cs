@@ -141,9 +141,7 @@ public class UiJobTests
         // the folder, and the other copy is told once.
         async Task PauseResumeAndRemove(Guid id, Run.Copy other, string share, string into)
         {
-            var mirror = Path.Combine(into, Path.GetFileName(share));
-            bool Same() => Directory.Exists(mirror) && Run.Tree(share).Count == Run.Tree(mirror).Count
-                           && Run.Tree(share).All(f => Run.Tree(mirror).TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
+            bool Same() => Run.Mirrors(share, into);
             int Told(string what) => other.Output.Split("notify: Folder sync " + what).Length - 1;
             Assert.True(await Until(Same), other.Output);
             syncer.Pause(id, true);
