@@ -613,8 +613,10 @@ public sealed class Syncer
                 break;
             case WireKind.stopped:
                 // Only the first of the words counts. A pause leaves this side as it is: the links
-                // close, and the guest dials again until the other side resumes.
-                if (s.paused || peer.Stopped) break;
+                // close, and the guest dials again until the other side resumes. A removal's later
+                // words find the folder paused, and the Peer that PeerFor just made goes again.
+                if (s.paused) { Teardown(id); break; }
+                if (peer.Stopped) break;
                 peer.Stopped = true;
                 var who = s.peerName ?? "The other person";
                 if (m.Decode<StoppedHeader>()?.paused == true) { App?.Notify("Folder sync paused", $"{who} paused syncing “{s.name}”. It carries on when they resume."); break; }
