@@ -551,6 +551,7 @@ public sealed class Syncer
     private void Handle(Guid id, WireMessage m, PeerLink link)
     {
         if (Find(id) is not { } s) { link.Cancel(); return; }
+        if (s.paused) return; // a paused folder reads nothing more from the links that are closing
         var peer = PeerFor(id);
         switch (m.Kind)
         {
@@ -563,6 +564,7 @@ public sealed class Syncer
                 { link.Send(WireMessage.Make(WireKind.error, new ErrorHeader { message = "This folder is already linked with another computer. Ask " + s.hostName + " for a new link." })); MainThread.After(1.0, link.Cancel); break; }
                 if (s.peerID is null) App?.Notify(h.name + " opened your synced folder", s.name, null);
                 s.peerID = h.peerID; s.peerName = h.name;
+                peer.Stopped = false; // resumed within the second that its paused links stay open: its next word counts again
                 ContactBook.Note(h.email, h.name);
                 Changed();
                 link.Send(WireMessage.Make(WireKind.syncInfo, new SyncInfoHeader { name = s.name, readWrite = s.readWrite, hostName = s.hostName, company = s.company }));
@@ -614,8 +616,7 @@ public sealed class Syncer
             case WireKind.stopped:
                 // Only the first of the words counts. A pause leaves this side as it is: the links
                 // close, and the guest dials again until the other side resumes. A removal's later
-                // words find the folder paused, and the Peer that PeerFor just made goes again.
-                if (s.paused) { Teardown(id); break; }
+                // words find the folder paused and are not read.
                 if (peer.Stopped) break;
                 peer.Stopped = true;
                 var who = s.peerName ?? "The other person";
@@ -1015,7 +1016,12 @@ public sealed class Syncer
         if (Find(id) is not { } s) return;
         s.paused = true;
         if (notify && live.TryGetValue(id, out var peer))
+        {
             foreach (var l in peer.Links) l.Send(WireMessage.Make(WireKind.stopped, new StoppedHeader { bySender = s.role == SyncRole.host, name = App?.DisplayName, paused = true }));
+            // The links close a second later so the stopped words can leave first.
+            var links = peer.Links.ToList(); peer.Links.Clear();
+            MainThread.After(1.0, () => links.ForEach(l => l.Cancel()));
+        }
         Teardown(id);
         // With the key gone, connections for this folder aren't taken.
         Keys.Set(null, id); // no connections are taken for it while paused

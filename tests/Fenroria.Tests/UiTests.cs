@@ -145,15 +145,14 @@ public class UiJobTests
             int Told(string what) => other.Output.Split("notify: Folder sync " + what).Length - 1;
             Assert.True(await Until(Same), other.Output);
             syncer.Pause(id, true);
-            // The word can be lost as the links close; the other side then only sees them go.
-            await Until(() => Told("paused") > 0, 5);
+            Assert.True(await Until(() => Told("paused") > 0, 5), other.Output);
             syncer.Resume(id);
             File.WriteAllText(Path.Combine(share, "later.txt"), "after the pause");
             Assert.True(await Until(Same), other.Output);
             syncer.Remove(id);
             Assert.True(await Until(() => Told("stopped") > 0), other.Output);
             await Until(() => Told("stopped") > 1, 3);
-            Assert.True(Told("paused") <= 1 && Told("stopped") == 1, other.Output);
+            Assert.True(Told("paused") == 1 && Told("stopped") == 1, other.Output);
         }
 
         var (share, code) = (Path.GetDirectoryName(Run.Sample(1000))!, Path.Combine(Run.Folder(), "sync.txt"));
