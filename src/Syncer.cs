@@ -533,8 +533,9 @@ public sealed class Syncer
         {
             peer.Main = null;
             // With no list from the other side, Plan does nothing until a new connection sends
-            // one.
+            // one. What was sent over the closed links counts as unsent.
             peer.RemoteList = null; // the next connection sends its list afresh
+            peer.SentList = null;
             peer.Stopped = false;
             SetStatus(id, s => s.Connected = false);
             if (Find(id) is { } st)
