@@ -73,8 +73,9 @@ static class Run
     public static bool Mirrors(string share, string into)
     {
         var mirror = Path.Combine(into, Path.GetFileName(share));
-        return Directory.Exists(mirror) && Tree(share).Count == Tree(mirror).Count
-               && Tree(share).All(f => Tree(mirror).TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
+        if (!Directory.Exists(mirror)) return false;
+        var (mine, theirs) = (Tree(share), Tree(mirror));
+        return mine.Count == theirs.Count && mine.All(f => theirs.TryGetValue(f.Key, out var b) && b.SequenceEqual(f.Value));
     }
 
     public static string Sample(int bigBytes = 3_000_000)
