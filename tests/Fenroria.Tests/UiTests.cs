@@ -137,16 +137,20 @@ public class UiJobTests
     {
         Window();
         var syncer = App.Model.Syncer;
-        // This copy pauses in the middle of a file and resumes: the file arrives with nothing changed on the
-        // host, and the next change reaches the guest; then it removes the folder, and the other copy is told once.
+        // This copy pauses (as the guest, in the middle of a file) and resumes: what was coming in arrives with
+        // nothing changed on the host, and the next change reaches the guest; then it removes the folder, and the
+        // other copy is told once.
         async Task PauseResumeAndRemove(Guid id, Run.Copy other, string share, string into)
         {
             bool Same() => Run.Mirrors(share, into);
             int Told(string what) => other.Output.Split("notify: Folder sync " + what).Length - 1;
             Assert.True(await Until(Same), other.Output);
-            File.WriteAllBytes(Path.Combine(share, "large.bin"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(64 << 20));
-            var part = Path.Combine(into, Path.GetFileName(share), "large.bin.dlpart");
-            Assert.True(await Until(() => File.Exists(part) || Same()), other.Output);
+            if (syncer.Shares.Single(x => x.id == id).role == SyncRole.guest) // the guest stops in the middle of a file
+            {
+                File.WriteAllBytes(Path.Combine(share, "large.bin"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(64 << 20));
+                var part = Path.Combine(into, Path.GetFileName(share), "large.bin.dlpart");
+                Assert.True(await Until(() => File.Exists(part) || Same()), other.Output);
+            }
             syncer.Pause(id, true);
             Assert.True(await Until(() => Told("paused") > 0, 5), other.Output);
             await Until(() => false, 2); // the paused links close a second later
