@@ -50,8 +50,8 @@ namespace Fenroria
         {
             var data = File.ReadAllBytes(file);
             // With no Convert installed, only data that passes IsPng is kept, and it is stored at
-            // its original size.
-            var png = Convert?.Invoke(data, 256, false) ?? (IsPng(data) ? data : null);
+            // its original size; with one, only what it could convert.
+            var png = Convert is { } convert ? convert(data, 256, false) : IsPng(data) ? data : null;
             // The check comes before any write, so a rejected file leaves the current logo in
             // place.
             if (png == null) throw new FenroriaException("That file isn’t a picture Fenroria can read.");
@@ -78,7 +78,8 @@ namespace Fenroria
             // The size cap is applied before conversion: 2,000,000 bytes or more is refused
             // without being decoded.
             if (data.Length >= 2_000_000) return false;
-            var png = Convert?.Invoke(data, 256, false) ?? (IsPng(data) ? data : null);
+            // As in SetOwn, an installed Convert alone decides.
+            var png = Convert is { } convert ? convert(data, 256, false) : IsPng(data) ? data : null;
             if (png == null) return false;
             // This overwrites any earlier logo for the same transfer; a failed write reports false
             // rather than throwing.

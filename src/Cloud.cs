@@ -63,12 +63,11 @@ public static class Cloud
                 string p = null, t = null;
                 var got = new TaskCompletionSource();
                 // The loop thread waits on got until the main thread has read both path and
-                // ticket.
+                // ticket; a ticket that fails to come counts as no ticket.
                 MainThread.Run(async () =>
                 {
-                    p = path();
-                    t = p == null ? null : await token();
-                    got.TrySetResult();
+                    try { p = path(); t = p == null ? null : await token(); }
+                    finally { got.TrySetResult(); }
                 });
                 await got.Task;
                 // A null path or ticket means waiting 30 s and asking again. Cancelling during the
@@ -80,7 +79,7 @@ public static class Cloud
                     req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
                     using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cts.Token))
                     {
-                        var resp = await StreamHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, linked.Token);
+                        using var resp = await StreamHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, linked.Token);
                         if (resp.IsSuccessStatusCode)
                         {
                             using var stream = await resp.Content.ReadAsStreamAsync(linked.Token);

@@ -71,9 +71,11 @@ namespace Fenroria
 
         static List<Contact> Load()
         {
-            // A missing or unparsable file leaves all null, so it falls through to seeding, and
-            // the seed overwrites the file.
+            // A missing file leaves all null, so it falls through to seeding, and the seed makes
+            // the file. One that is there but can't be read now is neither seeded nor written
+            // over: all stays null, so the next use reads it again.
             try { all = JsonSerializer.Deserialize<List<Contact>>(File.ReadAllText(FilePath)); }
+            catch when (File.Exists(FilePath)) { return []; }
             catch { }
             if (all == null)
             {
@@ -128,6 +130,8 @@ namespace Fenroria
         static void SaveLocked()
         {
             // A failed save is ignored; the change stays in memory until the next successful save.
+            // With the file unreadable there is nothing in memory to save.
+            if (all == null) return;
             try { File.WriteAllText(FilePath, JsonSerializer.Serialize(all)); } catch { }
         }
     }

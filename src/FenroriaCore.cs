@@ -26,6 +26,8 @@ public sealed class PeerLink
     private readonly List<WireMessage> early = new();
     private readonly object deliver = new(), gate = new();
     private volatile bool closed;
+    // Set under deliver once Close has handed its reason on, so a close is told only once.
+    private bool closeTold;
     public bool IsClosed => closed;
     public bool DidBecomeReady { get; private set; }
     public bool GotMessage { get; private set; }
@@ -60,7 +62,9 @@ public sealed class PeerLink
                 if (closed) break; // the handler that just ran may cancel us; late frames go nowhere
                 onMessage(m);
             }
-            if (closed) onClosed(null);
+            // A Close that already ran went to OnClosedEarly, so the app hears of it here; one
+            // still waiting for the lock tells the new handler itself.
+            if (closeTold) onClosed(null);
         }
     }
 
@@ -258,7 +262,7 @@ public sealed class PeerLink
         try { sock?.Close(); } catch { }
         // Before SetHandlers, the close reason goes to OnClosedEarly, which the dialer uses. A
         // null reason means the peer ended the stream or the link was cancelled.
-        lock (deliver) { if (onClosed != null) onClosed(reason); else OnClosedEarly?.Invoke(reason); }
+        lock (deliver) { closeTold = true; if (onClosed != null) onClosed(reason); else OnClosedEarly?.Invoke(reason); }
     }
 }
 
@@ -269,7 +273,7 @@ public sealed class SocketListener
     private SocketListener(Socket s) { socket = s; }
     public static SocketListener Start(int port, Action<Socket, string> onAccept)
     {
-        Socket s;
+        Socket s = null;
         try
         {
             // Dual-mode, so one listener takes both IPv4 and IPv6 peers.
@@ -279,7 +283,7 @@ public sealed class SocketListener
             s.Bind(new IPEndPoint(IPAddress.IPv6Any, port));
             s.Listen(128);
         }
-        catch (Exception e) { Log.Debug($"listen {port} failed: {e.Message}"); return null; }
+        catch (Exception e) { s?.Dispose(); Log.Debug($"listen {port} failed: {e.Message}"); return null; }
         var l = new SocketListener(s);
         _ = Task.Run(async () =>
         {
@@ -419,7 +423,7 @@ public static class NetworkInfo
         {
             try
             {
-                var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/sbin/route", "-n get default")
+                using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/sbin/route", "-n get default")
                 { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
                 string output = p.StandardOutput.ReadToEnd(); p.WaitForExit();
                 foreach (var line in output.Split('\n'))

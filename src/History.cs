@@ -177,12 +177,13 @@ namespace Fenroria
                 // Changed fires only when the serialized text differs from what was last written
                 // or loaded.
                 if (json == saved) return;
-                saved = json;
                 var tmp = FilePath + ".tmp";
                 // Writing a temp file and moving it over the old one means an interrupted write
-                // never leaves a half-written history.
+                // never leaves a half-written history. Only a text that reached the disk counts
+                // as written.
                 File.WriteAllText(tmp, json);
                 File.Move(tmp, FilePath, overwrite: true);
+                saved = json;
                 Changed?.Invoke();
             }
             catch { }

@@ -78,8 +78,15 @@ public sealed class MainLoop : SynchronizationContext
     public override void Post(SendOrPostCallback d, object? state) =>
         queue.Add((d, state));
 
-    public override void Send(SendOrPostCallback d, object? state) =>
-        queue.Add((d, state));
+    // Send returns once the callback has run: at once on the loop's own thread, else queued and
+    // waited for.
+    public override void Send(SendOrPostCallback d, object? state)
+    {
+        if (Current == this) { d(state); return; }
+        using var done = new ManualResetEventSlim();
+        queue.Add((_ => { try { d(state); } finally { done.Set(); } }, null));
+        done.Wait();
+    }
 
     public void Run()
     {

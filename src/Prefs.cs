@@ -104,11 +104,15 @@ public static class Prefs
     {
         get
         {
-            // A missing or unparsable value makes a new identifier, which is then stored.
-            if (Guid.TryParse(Get("installID"), out var g)) return g;
-            g = Guid.NewGuid();
-            Set("installID", Time.Upper(g));
-            return g;
+            // A missing or unparsable value makes a new identifier, which is then stored. The lock
+            // makes a first read at the same time on two threads make only one.
+            lock (gate)
+            {
+                if (Guid.TryParse(Get("installID"), out var g)) return g;
+                g = Guid.NewGuid();
+                Set("installID", Time.Upper(g));
+                return g;
+            }
         }
     }
 

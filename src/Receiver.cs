@@ -698,7 +698,8 @@ public sealed partial class Receiver
         foreach (var f in t.files.Where(f => f.size == 0 && !t.filesDone.Contains(f.index)))
         {
             var path = FinalPath(t, f);
-            try { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllBytes(path, []); } catch { }
+            try { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllBytes(path, []); }
+            catch (Exception e) { CantSave(t, f, e); return; }
             t.filesDone.Add(f.index);
         }
 
@@ -920,11 +921,27 @@ public sealed partial class Receiver
         // on.
         if (File.Exists(final) || Directory.Exists(final)) final = Unique(final);
         try { File.Move(PartPath(t, f), final); }
-        catch (Exception e) { Log.Debug("move failed: " + e.Message); }
+        catch (Exception e)
+        {
+            // Its pieces are forgotten, so Resume fetches the file again and tries once more.
+            l.Done.Remove(f.index); t.receivedBytes -= f.size;
+            CantSave(t, f, e);
+            return;
+        }
         t.filesDone.Add(f.index);
         // With its entry removed, the finished file no longer shows up in the saved partial
         // pieces.
         l.Done.Remove(f.index);
+    }
+
+    /// <summary>A file that can't be saved under its name fails the transfer rather than count as received; the sender is told it stopped.</summary>
+    void CantSave(IncomingTransfer t, FileEntry f, Exception e)
+    {
+        Log.Debug($"couldn't save {f.Name}: {e.Message}");
+        Stop(t.id);
+        t.state = InState.failed;
+        t.note = $"Couldn’t save {f.Name} here: {e.Message}";
+        t.warn = true;
     }
 
     void Finish(Guid id)

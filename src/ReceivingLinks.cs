@@ -161,7 +161,7 @@ public sealed class ReceivingLinks
         {
             return new HostedReply
             {
-                ok = !(x is CloudException { Full: true }),
+                ok = false,
                 message = $"{name}’s {CloudProviders.Title(p)}: {x.Message}",
             };
         }

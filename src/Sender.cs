@@ -83,9 +83,11 @@ public sealed class Sender {
 		};
 		// A cloud copy is only ever advertised while it's reachable.
 		if (t.cloud is { Ready: true, manifest: { } m, hostedBy: not null, uploadedAt: { } up }) {
-			// The hosted copy is dated from its upload. Without hostDays it lasts 15 days.
-			p.o = new CloudInfo { v = CloudProviders.Code(t.cloud.provider), m = m,
-				x = Time.Seconds(up.AddDays(t.cloud.hostDays ?? 15)), z = t.cloud.pieceSize, a = true };
+			// The hosted copy is dated from its upload. Without hostDays it lasts 15 days, and
+			// past that it isn't advertised.
+			if (up.AddDays(t.cloud.hostDays ?? 15) > DateTime.UtcNow)
+				p.o = new CloudInfo { v = CloudProviders.Code(t.cloud.provider), m = m,
+					x = Time.Seconds(up.AddDays(t.cloud.hostDays ?? 15)), z = t.cloud.pieceSize, a = true };
 		} else if (t.cloud is { Ready: true, manifest: { } own }
 				&& t.cloud.Expires(CloudPrefs.KeepDays) is { } exp && exp > DateTime.UtcNow) {
 			p.o = new CloudInfo { v = CloudProviders.Code(t.cloud.provider), m = own,
@@ -110,7 +112,7 @@ public sealed class Sender {
 		}
 		Keys.Set(null, id);
 		reader.Close(t.paths);
-		if (ActiveKey?.StartsWith(Time.Upper(id)) == true) ActiveKey = null;
+		if (ActiveKey?.StartsWith(Time.Upper(id)) == true) { ActiveKey = null; Readout = null; readoutAt = DateTime.MinValue; }
 		UpdateQueue();
 		App?.Unpublish(t);
 		OnChange?.Invoke();
@@ -371,7 +373,7 @@ public sealed class Sender {
 		foreach (var (key, s) in Sessions.ToList())
 			if (s.Links.Count == 0 && s.LostAt is { } lost && (DateTime.UtcNow - lost).TotalSeconds > 60) {
 				Sessions.Remove(key);
-				if (ActiveKey == key) ActiveKey = null;
+				if (ActiveKey == key) { ActiveKey = null; Readout = null; readoutAt = DateTime.MinValue; }
 				var t = Transfers.FirstOrDefault(x => x.id == s.TransferID);
 				if (t != null && t.state != OutState.done) t.state = OutState.waiting;
 				changed = true;

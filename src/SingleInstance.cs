@@ -98,9 +98,11 @@ public static class SingleInstance
                     var link = line.Trim();
                     if (link.Length == 0) continue;
                     // Hand it straight to the app if the handler is wired, otherwise keep it
-                    // until the UI takes the pending links.
-                    if (OnLink != null) OnLink(link);
-                    else lock (pending) pending.Add(link);
+                    // until the UI takes the pending links. The handler is read under the lock
+                    // TakePending uses, so a link can't land in pending after the UI took them.
+                    System.Action<string>? handler;
+                    lock (pending) { handler = OnLink; if (handler == null) pending.Add(link); }
+                    handler?.Invoke(link);
                 }
             }
             catch { await Task.Delay(500); }

@@ -425,8 +425,9 @@ public sealed class Syncer
     /// key and keep the first connection that answers.
     public void DialBack(CallbackRequest r)
     {
-        // Only the sharing computer answers callbacks, and only for a folder it still has.
-        if (!Guid.TryParse(r.share, out var id) || Find(id) is not { role: SyncRole.host } || Find(id).Crypto is not { } crypto) return;
+        // Only the sharing computer answers callbacks, and only for a folder it still has and
+        // hasn't paused.
+        if (!Guid.TryParse(r.share, out var id) || Find(id) is not { role: SyncRole.host, paused: false } || Find(id).Crypto is not { } crypto) return;
         MainThread.Run(async () =>
         {
             // Addresses are tried one after another, never in parallel. The first connection that
@@ -747,6 +748,9 @@ public sealed class Syncer
         {
             var local = await Task.Run(() => Scan(folder)); // walking a big folder is slow: keep the interface thread free
             p.Scanning = false;
+            // A folder that can't be read now (an unplugged drive) sends nothing: as an empty list
+            // it would delete every file on the other side. A later scan tries again.
+            if (local is null) return;
             p.LocalList = local;
             // An unforced scan sends the list only when some size or time differs from the last
             // list sent.
@@ -777,7 +781,8 @@ public sealed class Syncer
         void walk(DirectoryInfo dir, string prefix)
         {
             IEnumerable<FileSystemInfo> entries;
-            try { entries = dir.EnumerateFileSystemInfos().ToList(); } catch { return; }
+            // An unreadable folder below the top is left out; the top itself makes the result null.
+            try { entries = dir.EnumerateFileSystemInfos().ToList(); } catch { if (prefix.Length == 0) output = null; return; }
             foreach (var e in entries)
             {
                 // Dot-names, the names above, hidden and system entries on Windows, linked folders

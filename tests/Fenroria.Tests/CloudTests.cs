@@ -89,6 +89,20 @@ public class CloudTests
         Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Run.Tree(Directory.GetDirectories(box).Single()).Where(f => f.Key != "Transfer Info.txt").ToDictionary());
     }
 
+    /// <summary>When the owner's cloud can't make the sender's folder, the sender is refused and told why, not left waiting.</summary>
+    [Fact]
+    public void AHostedDropTheOwnersCloudCantTakeIsRefused()
+    {
+        var (cloud, cb, code) = (Path.Combine(Run.Folder(), "cloud"), Run.Folder(), Path.Combine(Run.Folder(), "box.txt"));
+        File.WriteAllText(cloud, "a file where the owner's cloud folder should be");
+        using var owner = new Run.Copy(Side(cloud, cb, Run.Folder(), "8633", "owner",
+            ("FENRORIA_DROP_OWNER", Run.Folder()), ("FENRORIA_DROP_CODE", code), ("FENRORIA_BOX_CLOUD", "t")));
+        Assert.True(Run.Until(() => File.Exists(code)), owner.Output);
+        using var sender = new Run.Copy(Side(Run.Folder(), cb, Run.Folder(), "8634", "sender",
+            ("FENRORIA_DROP_SEND", Run.Sample(1000)), ("FENRORIA_DROP_CODE", code), ("FENRORIA_DROP_HOSTED", "1")));
+        Assert.True(sender.WaitFor("hosted: refused: "), sender.Output + owner.Output);
+    }
+
     /// <summary>A part holds its pieces sealed end to end; the receiver finds piece k at (k % per) · (size + 28), and a file's last part holds fewer.</summary>
     [Fact]
     public async Task PartsLayPiecesEndToEndAndEachOpensAtItsPlace()

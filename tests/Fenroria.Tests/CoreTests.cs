@@ -35,20 +35,54 @@ public class CoreTests
         Assert.True(Run.Until(Same), guest.Output);
         File.WriteAllText(Path.Combine(share, "later.txt"), "added later");
         Assert.True(Run.Until(Same), guest.Output);
+        // The shared folder can't be read for a while, as on a drive that was unplugged: no empty list goes out
+        // as its state, which would bin every file on the other side.
+        Directory.Move(share, share + "-away");
+        Assert.False(host.WaitFor("sync list sent 0 files", 10), host.Output);
+        Directory.Move(share + "-away", share);
+        Assert.True(Run.Until(Same), guest.Output);
     }
 
-    /// <summary>Files sent to a receiving link land in the link's folder, straight from the sender.</summary>
+    /// <summary>Files sent to a receiving link land in the link's folder, straight from the sender; the sender's contacts file, unreadable now, is not written over.</summary>
     [Fact]
     public void FilesDroppedOnAReceivingLinkLandInItsFolder()
     {
-        var (src, box, code) = (Run.Sample(), Run.Folder(), Path.Combine(Run.Folder(), "box.txt"));
+        var (src, box, code, home) = (Run.Sample(), Run.Folder(), Path.Combine(Run.Folder(), "box.txt"), Run.Folder());
+        var contacts = Path.Combine(home, "contacts.json");
+        File.WriteAllText(contacts, "[{\"email\":\"kept@example.com\",");
         using var owner = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8594"), ("FENRORIA_TEST_UID", "owner"),
             ("FENRORIA_DROP_OWNER", box), ("FENRORIA_DROP_CODE", code));
         Assert.True(owner.WaitFor("drop owner ready"), owner.Output);
-        using var sender = new Run.Copy(("FENRORIA_HOME", Run.Folder()), ("FENRORIA_PORT", "8595"), ("FENRORIA_TEST_UID", "sender"),
+        using var sender = new Run.Copy(("FENRORIA_HOME", home), ("FENRORIA_PORT", "8595"), ("FENRORIA_TEST_UID", "sender"),
             ("FENRORIA_DROP_SEND", src), ("FENRORIA_DROP_CODE", code));
         Assert.True(sender.WaitFor("Delivered: Dropped files"), sender.Output + owner.Output);
         Assert.Equal(Run.Tree(Path.GetDirectoryName(src)!), Run.Tree(Directory.GetDirectories(box).Single()).Where(f => f.Key != "Transfer Info.txt").ToDictionary());
+        Assert.Equal("[{\"email\":\"kept@example.com\",", File.ReadAllText(contacts));
+    }
+
+    /// <summary>A link cancelled while its first frames are handed to the app tells the app once that it closed.</summary>
+    [Fact]
+    public async Task ALinkCancelledWhileItsWaitingFramesAreHandedOnClosesOnce()
+    {
+        var crypto = WireCrypto.FromSecret(Guid.NewGuid(), WireCrypto.NewSecret())!;
+        var accepted = new TaskCompletionSource<PeerLink>();
+        var listener = SocketListener.Start(8596, (s, from) =>
+        {
+            var l = new PeerLink(s, from) { KeyLookup = _ => crypto };
+            l.Start();
+            accepted.TrySetResult(l);
+        })!;
+        var dialer = new PeerLink("127.0.0.1", 8596, crypto);
+        dialer.Start();
+        dialer.Send(WireMessage.Make(WireKind.ping, new PingHeader()));
+        var link = await accepted.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(Run.Until(() => link.GotMessage, 10));
+        var closes = 0;
+        link.SetHandlers(_ => { link.Cancel(); Thread.Sleep(500); }, _ => Interlocked.Increment(ref closes));
+        await Task.Delay(1000);
+        Assert.Equal(1, closes);
+        listener.Cancel();
+        dialer.Cancel();
     }
 
     [Fact]
