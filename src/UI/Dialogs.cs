@@ -325,7 +325,7 @@ public static class Dialogs
                     panel.Children.Add(Kit.Text($"{a.Name}\n{a.Email}", 13, FontWeight.Normal, null, true));
                     panel.Children.Add(Kit.Text("The same account works in Fenroria for Mac and Review.", 12.5, FontWeight.Normal, Kit.Secondary, true));
                     panel.Children.Add(Kit.Row(8,
-                        Kit.Button("Sign Out", () => { a.SignOut(); Render(); }),
+                        Kit.Button("Sign Out", () => { a.SignOut(); Render(); model.Changed(); }),
                         Kit.Button("Close", () => w.Close(), prominent: true)));
                     break;
 
@@ -355,8 +355,10 @@ public static class Dialogs
         }
 
         // Render touches controls, so it is posted to the UI thread whichever thread raises
-        // OnVerified.
-        a.OnVerified += () => Avalonia.Threading.Dispatcher.UIThread.Post(Render);
+        // OnVerified. The handler goes when the window closes.
+        Action verified = () => Avalonia.Threading.Dispatcher.UIThread.Post(Render);
+        a.OnVerified += verified;
+        w.Closed += (_, _) => a.OnVerified -= verified;
         Render();
         w.ShowDialog(owner);
     }
@@ -728,6 +730,9 @@ public static class Dialogs
                 problem.Text = error ?? "";
                 selected = b.id; newProject = false; newPermanent = false;
                 Refill(); model.Changed();
+                // The link is kept here either way; Refill built a new editor, so a failed publish
+                // is told the way Change Code tells it.
+                if (error != null) Message(w, "Couldn’t publish the link", error);
             }, prominent: true));
             if (box != null) buttons.Children.Add(Kit.Button("Change Code…", async () =>
             {

@@ -222,7 +222,7 @@ public static class HistoryWindow
         // The folder's existence is checked again on every refill.
         if (e.folder is not null && Directory.Exists(e.folder)) return (e.removed is null ? "In its folder" : "In its folder (removed from list)", true);
         // The files were moved away, but the cloud copy is still there.
-        if (cloud is not null && e.cloudUntil is { } cu && cu > DateTime.UtcNow)
+        if (cloud is not null && e.cloudDeleted != true && e.cloudUntil is { } cu && cu > DateTime.UtcNow)
             return ("Files moved; still on their " + cloud + " until " + until, true);
         return ("No longer available", false);
     }

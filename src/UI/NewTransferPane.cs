@@ -89,6 +89,8 @@ public sealed class NewTransferPane : Pane
 
     private bool working;
 
+    private bool countWired;
+
     /// <summary>
     /// On by default: with a hosted target the upload goes through the owner's drive until the box
     /// is unticked.
@@ -299,7 +301,8 @@ public sealed class NewTransferPane : Pane
             messageCount.Text = count > 800 ? $"{count} of {MessageLimit}" : "";
             messageCount.IsVisible = messageCount.Text.Length > 0;
         }
-        details.TextChanged += (_, _) => UpdateCount();
+        // details lasts across rebuilds, so it is wired once.
+        if (!countWired) { details.TextChanged += (_, _) => UpdateCount(); countWired = true; }
         UpdateCount();
         Row(3, "Message", Kit.Column(2, details, messageCount));
         stack.Children.Add(grid);

@@ -22,14 +22,14 @@ public sealed class OutgoingPane : Pane
 
     /// <summary>
     /// A removed transfer gives "gone". Otherwise the string combines the fields that choose which
-    /// cards Build shows.
+    /// cards Build shows, and the recipients its header names.
     /// </summary>
     protected override string Signature()
     {
         var t = T;
         return t == null
             ? "gone"
-            : $"{t.state}{t.paused}{t.notice}{t.dropDelivered}{t.receiverName}{t.cloud?.Ready}{t.cloud?.deleted}{t.cloud?.problem}{model.IsUploading(t.id)}";
+            : $"{t.state}{t.paused}{t.notice}{t.dropDelivered}{t.receiverName}{string.Join(",", t.recipients)}{t.cloud?.Ready}{t.cloud?.deleted}{t.cloud?.problem}{model.IsUploading(t.id)}";
     }
 
     protected override Control Build()

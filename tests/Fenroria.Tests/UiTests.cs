@@ -78,6 +78,33 @@ public class UiTests
         model.DropTarget = null;
         model.Changed();
     }
+
+    [AvaloniaFact]
+    public async Task AReceivingLinkThatCantBePublishedIsKeptAndSaysWhy()
+    {
+        var main = Window();
+        await SignIn("Ann Lee");
+        Dialogs.ReceivingLinks(main, App.Model, null);
+        Window? links = null;
+        Assert.True(await Until(() => (links = main.OwnedWindows.FirstOrDefault(w => w.Title == "Receiving Links")) != null));
+        var row = All<Border>(links!).Last(b => Words(b).Contains("+ New Project Link"));
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(links!, Avalonia.VisualExtensions.TranslatePoint(row, new(5, 5), links!)!.Value, Avalonia.Input.MouseButton.Left);
+        Assert.True(await Until(() => All<TextBox>(links!).Any(t => t.Watermark as string == "Project name")));
+        Box(links!, "Project name").Text = "Unpublished";
+        Assert.True(await Until(() => All<TextBox>(links!).Any(t => t.Text?.EndsWith("Unpublished") == true && t.IsReadOnly)));
+        var database = Prefs.Get("databaseURL");
+        Prefs.Set("databaseURL", "http://127.0.0.1:9/db");
+        try
+        {
+            Click(ButtonSaying(links!, "Make the Link"));
+            Window? said = null;
+            Assert.True(await Until(() => (said = links!.OwnedWindows.FirstOrDefault(w => w.Title == "Couldn’t publish the link")) != null));
+            said!.Close();
+        }
+        finally { Prefs.Set("databaseURL", database); }
+        Assert.Contains(App.Model.Links.Projects, b => b.name == "Unpublished");
+        links!.Close();
+    }
 }
 
 /// <summary>Whole jobs through the window, with other copies of the program and the stand-in.</summary>
