@@ -85,9 +85,10 @@ public sealed class Sender {
 		if (t.cloud is { Ready: true, manifest: { } m, hostedBy: not null, uploadedAt: { } up }) {
 			// The hosted copy is dated from its upload. Without hostDays it lasts 15 days, and
 			// past that it isn't advertised.
-			if (up.AddDays(t.cloud.hostDays ?? 15) > DateTime.UtcNow)
+			var until = up.AddDays(t.cloud.hostDays ?? 15);
+			if (until > DateTime.UtcNow)
 				p.o = new CloudInfo { v = CloudProviders.Code(t.cloud.provider), m = m,
-					x = Time.Seconds(up.AddDays(t.cloud.hostDays ?? 15)), z = t.cloud.pieceSize, a = true };
+					x = Time.Seconds(until), z = t.cloud.pieceSize, a = true };
 		} else if (t.cloud is { Ready: true, manifest: { } own }
 				&& t.cloud.Expires(CloudPrefs.KeepDays) is { } exp && exp > DateTime.UtcNow) {
 			p.o = new CloudInfo { v = CloudProviders.Code(t.cloud.provider), m = own,
