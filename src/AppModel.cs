@@ -1784,7 +1784,7 @@ public sealed class AppModel {
             b = t.TotalBytes, f = t.files.Count, names = names
         };
         var cb = new CallbackRequest {
-            share = Time.Upper(box.t), hosts = ["@slots", HostedSeal.Seal(request, crypto.Key)],
+            share = Time.Upper(box.t), hosts = [HostedMarker.Slots, HostedSeal.Seal(request, crypto.Key)],
             port = 0, at = Time.Now
         };
         Log.Debug($"hosted: asking {box.n} for {names.Count} upload{(names.Count == 1 ? "" : "s")}");
@@ -1831,7 +1831,7 @@ public sealed class AppModel {
         var t = Sender.Transfers.FirstOrDefault(x => x.id == id);
         if (t is not { cloud: { } c } || HostedBox(t) is not { u: { } owner, Crypto: { } crypto } box) return;
         var done = HostedSeal.Seal(new HostedDone { code = Sender.Payload(t).Code, linkID = t.linkID }, crypto.Key);
-        var cb = new CallbackRequest { share = Time.Upper(box.t), hosts = ["@hosted", done], port = 0, at = Time.Now };
+        var cb = new CallbackRequest { share = Time.Upper(box.t), hosts = [HostedMarker.Hosted, done], port = 0, at = Time.Now };
         // On failure the CloudFailedAt stamp lets CloudTick tell the host again after 180 seconds.
         if (await Account.TryToken() is not { } token || !await Callbacks.Post(cb, owner, token)) {
             c.problem = $"Uploaded, but couldn’t tell {box.n}’s Fenroria yet. Trying again in a few minutes.";

@@ -1,6 +1,6 @@
 namespace Fenroria
 {
-    /// <summary>Field names of the small JSON object kept in a cloud marker file.</summary>
+    /// <summary>The words that mark a callback request as a hosted upload's message: the first of its hosts.</summary>
     public static class HostedMarker
     {
         public const string Slots = "@slots";

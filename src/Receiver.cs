@@ -654,7 +654,7 @@ public sealed partial class Receiver
     {
         if (App is not { } app || !app.Account.IsVerified || t.Payload?.u is not { } owner) return;
         // Here the callback request carries "@done" and the display name in hosts, with port 0.
-        var req = new CallbackRequest { share = Time.Upper(t.id), hosts = ["@done", app.DisplayName],
+        var req = new CallbackRequest { share = Time.Upper(t.id), hosts = [Callbacks.DoneMarker, app.DisplayName],
                                         port = 0, at = Time.Now };
         MainThread.Run(async () => { if (await app.Account.TryToken() is { } tok) await Callbacks.Post(req, owner, tok); });
     }

@@ -76,7 +76,7 @@ public sealed class ReceivingLinks
             var cb = new CallbackRequest
             {
                 share = Time.Upper(req.t),
-                hosts = ["@slotsFor", HostedSeal.Seal(reply, crypto.Key)],
+                hosts = [HostedMarker.SlotsFor, HostedSeal.Seal(reply, crypto.Key)],
                 port = 0, at = Time.Now,
             };
             // With no token the reply is never posted, and the sender gets no answer.

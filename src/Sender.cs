@@ -412,10 +412,10 @@ public sealed class Sender {
 			if (token == null) return;
 			foreach (var r in await Callbacks.Take(uid, token, live.Contains)) {
 				// These marker values in the first host stand for requests that aren't dial-backs.
-				if (r.hosts.FirstOrDefault() == "@done") app.CloudDelivered(r);
-				else if (r.hosts.FirstOrDefault() == "@slots") app.Links.SlotRequest(r);
-				else if (r.hosts.FirstOrDefault() == "@hosted") app.Links.HostedArrived(r);
-				else if (r.hosts.FirstOrDefault() == "@slotsFor") app.GotSlots(r);
+				if (r.hosts.FirstOrDefault() == Callbacks.DoneMarker) app.CloudDelivered(r);
+				else if (r.hosts.FirstOrDefault() == HostedMarker.Slots) app.Links.SlotRequest(r);
+				else if (r.hosts.FirstOrDefault() == HostedMarker.Hosted) app.Links.HostedArrived(r);
+				else if (r.hosts.FirstOrDefault() == HostedMarker.SlotsFor) app.GotSlots(r);
 				// A link's own callbacks belong to its listener, not to a transfer.
 				else if (Guid.TryParse(r.share, out var lid) && app.Links.Keys.Lookup(lid) != null) app.Links.DialBack(r);
 				else if (Guid.TryParse(r.share, out var sid) && app.Syncer.Keys.Lookup(sid) != null) app.Syncer.DialBack(r);
