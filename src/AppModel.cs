@@ -638,7 +638,7 @@ public sealed class AppModel {
         inboxStream?.Cancel();
         inboxPoll?.Dispose();
         inboxStream = Cloud.Listen(
-            () => Account.IsVerified && Account.Email.Length > 0 ? "fenroria_inbox/" + Inbox.Key(Account.Email) : null,
+            () => Account.IsVerified && Account.Email.Length > 0 ? Inbox.Root + "/" + Inbox.Key(Account.Email) : null,
             Account.TryToken,
             CheckInbox
         );

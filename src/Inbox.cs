@@ -41,7 +41,7 @@ public static class Inbox
     }
 
     public static async Task Post(InboxItem item, string email, string token) =>
-        await Cloud.Request(HttpMethod.Post, $"fenroria_inbox/{Key(email)}", token, Json.Encode(item));
+        await Cloud.Request(HttpMethod.Post, $"{Root}/{Key(email)}", token, Json.Encode(item));
 
     /// <summary>读邮箱；顺手清掉过期的。失败返回 null。</summary>
     public static async Task<List<(string id, InboxItem item)>?> Pending(string email, string token)
@@ -50,7 +50,7 @@ public static class Inbox
         Dictionary<string, InboxItem>? items;
         try
         {
-            var data = await Cloud.Request(HttpMethod.Get, $"fenroria_inbox/{k}", token);
+            var data = await Cloud.Request(HttpMethod.Get, $"{Root}/{k}", token);
             items = Json.Decode<Dictionary<string, InboxItem>>(data);
         }
         catch (HttpRequestException)

@@ -86,7 +86,7 @@ public sealed class PortMapper
             State = Reachability.Confirmed;
     }
 
-    private ushort port = 8460;
+    private ushort port = SyncConstants.DefaultPort;
     private IDisposable? timer;
 
     /// <summary>Start once, with the port this PC is listening on.</summary>

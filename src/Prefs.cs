@@ -122,7 +122,7 @@ public static class Prefs
         // either level falls through to 8460.
         get => ushort.TryParse(Environment.GetEnvironmentVariable("FENRORIA_PORT"), out var e) && e > 0
                     ? e
-                    : (ushort.TryParse(Get("port"), out var v) && v > 0 ? v : (ushort)8460);
+                    : (ushort.TryParse(Get("port"), out var v) && v > 0 ? v : SyncConstants.DefaultPort);
         set => Set("port", value.ToString());
     }
 

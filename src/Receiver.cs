@@ -586,9 +586,9 @@ public sealed partial class Receiver
 
         var cell = l.CloudParts[key.File][part];
         var (_, want) = CloudSeal.Range(key.Index, t.files[key.File].size, cloud.z);
-        // Each piece takes cloud.z + 28 bytes inside its object. With CloudPer 4, piece 9 is in
-        // part 2 (9 / 4), at offset 1 × (z + 28).
-        long offset = (long)(key.Index % Math.Max(l.CloudPer, 1)) * (cloud.z + 28);
+        // Each piece takes cloud.z + CloudSeal.Overhead bytes inside its object. With CloudPer 4,
+        // piece 9 is in part 2 (9 / 4), at offset 1 × (z + Overhead).
+        long offset = (long)(key.Index % Math.Max(l.CloudPer, 1)) * (cloud.z + CloudSeal.Overhead);
         byte[] aad = CloudSeal.Aad(key.File, key.Index), key2 = crypto.Key;
         var own = cloud.a == true;
         // Requested is recorded before the task starts, so Schedule's in-flight count already

@@ -101,7 +101,7 @@ public sealed class ReceivingLinks
         if (p != CloudProvider.test && !c.IsConnected)
             return new HostedReply { ok = false, message = name + "’s " + CloudProviders.Title(p) + " isn’t connected. Send it Peer to Peer instead." };
         // The limit is decimal: 10^12 bytes.
-        if (req.b > 1_000_000_000_000)
+        if (req.b > SyncConstants.MaxTransferBytes)
             return new HostedReply { ok = false, message = "That’s more than 1 TB." };
         try
         {
@@ -115,7 +115,7 @@ public sealed class ReceivingLinks
                 // If the free space can't be read (null), there is no check and the folder is made
                 // anyway. The margin is one MiB on top of the sealed size, which is counted in 4
                 // MiB chunks.
-                if (await CloudUpload.FreeSpace(p, token) is { } free && free < CloudSeal.SealedSize(req.b, 4 * 1024 * 1024) + 1024 * 1024)
+                if (await CloudUpload.FreeSpace(p, token) is { } free && free < CloudSeal.SealedSize(req.b, AppModel.CloudPiece) + 1024 * 1024)
                 {
                     app.Notify("No room for “" + req.j + "”",
                         $"{req.n} wants to upload {Format.Bytes(req.b)} to your {CloudProviders.Title(p)}, but only {Format.Bytes(free)} is free.");
@@ -148,7 +148,7 @@ public sealed class ReceivingLinks
             var locs = new Dictionary<string, string>();
             // At most 16 names get an address. Names containing '/', '\' or ".." are left out, so
             // they never show up in the reply's slots.
-            foreach (var n in req.names.Take(16).Where(n => !n.Contains('/') && !n.Contains('\\') && !n.Contains("..")))
+            foreach (var n in req.names.Take(AppModel.HostedBatch).Where(n => !n.Contains('/') && !n.Contains('\\') && !n.Contains("..")))
             {
                 var (slot, loc) = await CloudUpload.MintSlot(p, n, folder, token);
                 reply.slots[n] = slot;
