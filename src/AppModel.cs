@@ -897,8 +897,8 @@ public sealed class AppModel {
     /// </summary>
     private void CheckStalls() {
         var probes = new Dictionary<Guid, long>();
-        var out0 = Sender.ActiveTransfer;
-        if (out0 is { state: OutState.sending }) probes[out0.id] = out0.sentBytes;
+        var sending = Sender.ActiveTransfer;
+        if (sending is { state: OutState.sending }) probes[sending.id] = sending.sentBytes;
         foreach (var r in Receiver.Transfers.Where(r => r.state == InState.receiving))
             probes[r.id] = r.receivedBytes;
         foreach (var s in Syncer.Shares) {
@@ -1689,7 +1689,7 @@ public sealed class AppModel {
     public void RepublishCloud() {
         if (!Account.IsVerified) return;
         foreach (var t in Sender.Transfers.Where(t => t.cloud?.Ready == true && t.state != OutState.cancelled))
-            { var tr = t; MainThread.Run(async () => { await Publish(tr); }); }
+            MainThread.Run(async () => { await Publish(t); });
     }
 
     /// <summary>

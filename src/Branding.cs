@@ -28,14 +28,14 @@ namespace Fenroria
         {
             get
             {
-                var dir = System.IO.Path.Combine(Paths.Data, "Logos");
-                System.IO.Directory.CreateDirectory(dir);
+                var dir = Path.Combine(Paths.Data, "Logos");
+                Directory.CreateDirectory(dir);
                 return dir;
             }
         }
 
         /// <summary>The logo shown on everything sent from here.</summary>
-        public static string OwnPath => System.IO.Path.Combine(Dir, "my-logo.png");
+        public static string OwnPath => Path.Combine(Dir, "my-logo.png");
 
         /// <summary>
         /// Null both when no logo is set and when reading fails, so callers can't tell the two
@@ -64,7 +64,7 @@ namespace Fenroria
         }
 
         /// <summary>The sender's logo for one transfer — empty until a logo arrives.</summary>
-        public static string PathFor(Guid transfer) => System.IO.Path.Combine(Dir, Time.Upper(transfer) + ".png");
+        public static string PathFor(Guid transfer) => Path.Combine(Dir, Time.Upper(transfer) + ".png");
 
         /// <summary>
         /// This checks the length and the first four signature bytes only, so it does not prove the

@@ -17,13 +17,13 @@ public static class Callbacks
     {
         if (TestDir is { } dir)
         {
-            var box = System.IO.Path.Combine(dir, ownerUID);
-            System.IO.Directory.CreateDirectory(box);
+            var box = Path.Combine(dir, ownerUID);
+            Directory.CreateDirectory(box);
             Log.Debug("callback posted to " + ownerUID);
             try
             {
                 // Each post gets its own GUID-named file, so posts never overwrite each other.
-                await System.IO.File.WriteAllBytesAsync(System.IO.Path.Combine(box, Guid.NewGuid().ToString().ToUpperInvariant() + ".json"), Json.Encode(r));
+                await File.WriteAllBytesAsync(Path.Combine(box, Guid.NewGuid().ToString().ToUpperInvariant() + ".json"), Json.Encode(r));
                 return true;
             }
             catch { return false; }
@@ -39,17 +39,17 @@ public static class Callbacks
         if (TestDir is { } dir)
         {
             var found = new List<CallbackRequest>();
-            var box = System.IO.Path.Combine(dir, uid);
-            if (!System.IO.Directory.Exists(box)) return found;
-            foreach (var file in System.IO.Directory.GetFiles(box, "*.json"))
+            var box = Path.Combine(dir, uid);
+            if (!Directory.Exists(box)) return found;
+            foreach (var file in Directory.GetFiles(box, "*.json"))
             {
                 CallbackRequest? req = null;
-                try { req = Json.Decode<CallbackRequest>(await System.IO.File.ReadAllBytesAsync(file)); } catch { }
+                try { req = Json.Decode<CallbackRequest>(await File.ReadAllBytesAsync(file)); } catch { }
                 // Only requests for shares that pass mine are deleted; no expiry is applied on
                 // this path.
                 if (req != null && Guid.TryParse(req.share, out var g) && mine(g))
                 {
-                    try { System.IO.File.Delete(file); } catch { }
+                    try { File.Delete(file); } catch { }
                     found.Add(req);
                     req = null;
                 }

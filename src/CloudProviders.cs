@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Serialization;
 
 namespace Fenroria;
 
@@ -21,9 +22,9 @@ public sealed class CloudInfo
 {
     /// <summary>过期的绝对时刻（Unix 秒）。</summary>
     public double x { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public CloudProvider? Provider => CloudProviders.FromCode(v);
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool Expired => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 > x;
     public string v { get; set; } = "";
     public string m { get; set; } = "";
@@ -38,9 +39,9 @@ public sealed class CloudManifest
     /// <summary>
     /// parts and y are left out of the JSON when null.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<List<string>>? parts { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? y { get; set; }
 }
 
@@ -68,10 +69,10 @@ public sealed class CloudCopy
     public int? hostDays { get; set; }
 
     /// <summary>没有清单就等于从没上传过。</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool Ready => uploadedAt != null && manifest != null && deleted != true;
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Place => hostedBy == null ? provider.Title() : hostedBy + "’s " + provider.Title();
 
     /// <summary>

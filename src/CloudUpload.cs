@@ -236,7 +236,7 @@ public static class CloudUpload
                     new JsonObject { ["path"] = folder });
                 // The "or" binds inside the pattern, so this throws only on a non-2xx status whose
                 // body lacks "not_found"; a folder that is already gone counts as deleted.
-                if (dbStatus is < 200 or >= 300 && !System.Text.Encoding.UTF8.GetString(db).Contains("not_found"))
+                if (dbStatus is < 200 or >= 300 && !Encoding.UTF8.GetString(db).Contains("not_found"))
                     throw new CloudException($"Dropbox wouldn’t delete it ({dbStatus})");
                 break;
             // Test folders land here rather than in the Dropbox default, even though this label

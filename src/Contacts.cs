@@ -44,7 +44,7 @@ namespace Fenroria
     /// </summary>
     public static class ContactBook
     {
-        public static event System.Action Changed;
+        public static event Action Changed;
 
         /// <summary>The signed-in email — we never suggest someone to themselves.</summary>
         public static string OwnEmail = "";

@@ -137,7 +137,7 @@ public sealed class PeerLink
             _ = Task.Run(WriteLoop);
             await ReadLoop();
         }
-        catch (Exception e) { Close(e is SocketException ? e.Message : e.Message); }
+        catch (Exception e) { Close(e.Message); }
     }
 
     private async Task WriteLoop()
@@ -301,12 +301,11 @@ public sealed class SocketListener
     /// <summary>
     /// Socket→string with IPv4-mapped v6 normalized back to dotted-quad.
     /// </summary>
-    public static string Address(System.Net.EndPoint ep)
+    public static string Address(EndPoint ep)
     {
         if (ep is not IPEndPoint p) return null;
         var ip = p.Address.IsIPv4MappedToIPv6 ? p.Address.MapToIPv4() : p.Address;
-        var s = ip.ToString();
-        return s;
+        return ip.ToString();
     }
 }
 
@@ -497,8 +496,7 @@ public static class Dialer
 
         for (var idx = 0; idx < candidates.Count; idx++)
         {
-            var candidate = candidates[idx];
-            var (host, port, timeout) = candidate;
+            var (host, port, timeout) = candidates[idx];
             // Stagger per index: 0, 150, 300, 450 ms, then 600 ms for the fifth candidate and
             // every later one.
             int delay = Math.Min(idx, 4) * 150;

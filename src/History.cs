@@ -57,7 +57,7 @@ namespace Fenroria
     /// </summary>
     public static class History
     {
-        public static event System.Action Changed;
+        public static event Action Changed;
         static string FilePath => Path.Combine(Paths.Data, "history.json");
 
         /// <summary>

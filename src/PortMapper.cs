@@ -14,7 +14,7 @@ public sealed class PortMapper
     public string? PublicAddress { get; private set; }
     public ushort? PublicPort { get; private set; }
     public Method? MappedBy { get; private set; }
-    public System.Action? OnChange;
+    public Action? OnChange;
 
     /// <summary>Where this PC stands; see <see cref="Reachability"/>.</summary>
     public Reachability State { get; private set; } = Reachability.Checking;

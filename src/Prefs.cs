@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using global::Fenroria;
 
 /// Persistent settings, stored as a JSON file under <c>Paths.Data</c>. Every read and
 /// write is guarded by one lock.

@@ -67,15 +67,15 @@ public sealed partial class Receiver
         if (p == null)
         {
             // A record link carries the id, not the address. Look it up.
-            if (Links.IdIn(text) is not { } id) return Receiver.Expired;
+            if (Links.IdIn(text) is not { } id) return Expired;
             var (result, fetched) = await Links.Lookup(id);
-            if (result == Links.LookupResult.Expired) return Receiver.Expired;
+            if (result == Links.LookupResult.Expired) return Expired;
             if (result == Links.LookupResult.Offline) return "Couldn’t check that link. Is this computer online?";
             p = fetched;
             linkID = id;
         }
         // A payload without crypto can't be connected to, so it's treated as expired.
-        if (p?.Crypto == null) return Receiver.Expired;
+        if (p?.Crypto == null) return Expired;
 
         // Sync and drop links are handled elsewhere.
         if (p.k == "sync") return App?.Syncer.Open(p, linkID);
@@ -575,7 +575,7 @@ public sealed partial class Receiver
     }
 
     /// <summary>Get one piece of the transfer, out of the cloud. Runs off the main thread.</summary>
-    void CloudFetch(Guid id, Receiver.PieceKey key, Live l, IncomingTransfer t)
+    void CloudFetch(Guid id, PieceKey key, Live l, IncomingTransfer t)
     {
         // Max(…, 1) guards against a zero CloudPer. At the default of int.MaxValue, every piece is
         // in part 0.
@@ -609,7 +609,7 @@ public sealed partial class Receiver
         });
     }
 
-    void CloudArrived(Guid id, Live l, Receiver.PieceKey key, int count, bool ok, Exception? fail)
+    void CloudArrived(Guid id, Live l, PieceKey key, int count, bool ok, Exception? fail)
     {
         // A piece fetched for a Live that has since been torn down or replaced is ignored. This
         // stops a late download from counting toward a newer attempt.
@@ -787,21 +787,21 @@ public sealed partial class Receiver
         const string bad = "<>:\"|?*";
         // Examples on Windows: "con.txt" becomes "_con.txt", "COM1" becomes "_COM1", "report. "
         // becomes "report", and "..." trims to nothing, so it becomes "_".
-        var sb = new string(name.Select(ch => ch < 32 || bad.Contains(ch) ? '_' : ch).ToArray()).TrimEnd(' ', '.');
-        var stem = sb.Split('.')[0].ToUpperInvariant();
+        var safe = new string(name.Select(ch => ch < 32 || bad.Contains(ch) ? '_' : ch).ToArray()).TrimEnd(' ', '.');
+        var stem = safe.Split('.')[0].ToUpperInvariant();
         if (stem is "CON" or "PRN" or "AUX" or "NUL" ||
-            (stem.Length == 4 && (k(stem, "COM") || k(stem, "LPT")) && char.IsDigit(stem[3])))
+            (stem.Length == 4 && (Begins(stem, "COM") || Begins(stem, "LPT")) && char.IsDigit(stem[3])))
             // a device name can't be used as a name on Windows
-            sb = "_" + sb;
-        return sb.Length == 0 ? "_" : sb;
-        static bool k(string name, string prefix) => name.StartsWith(prefix);
+            safe = "_" + safe;
+        return safe.Length == 0 ? "_" : safe;
+        static bool Begins(string name, string prefix) => name.StartsWith(prefix);
     }
 
     /// <summary>The next piece that still needs fetching, or null if all are in hand.</summary>
     PieceKey? NextPiece(IncomingTransfer t, Live l)
     {
         // Retries first, because they're holding up a file that's otherwise finished.
-        while (l.Retry.Count > 0) return l.Retry.Dequeue();
+        if (l.Retry.Count > 0) return l.Retry.Dequeue();
         if (t.pieceSize is not { } size || l.Writer is not { } writer) return null;
 
         while (l.CursorFile < t.files.Count)
@@ -1264,7 +1264,7 @@ public sealed partial class Receiver
                     var now2 = DateTime.UtcNow;
                     // When FENRORIA_TEST_DROP is set, one link other than the main one is
                     // cancelled on each tick while receiving.
-                    if (System.Environment.GetEnvironmentVariable("FENRORIA_TEST_DROP") != null && l.Links.Count > 0)
+                    if (Environment.GetEnvironmentVariable("FENRORIA_TEST_DROP") != null && l.Links.Count > 0)
                     {
                         var nonMain = l.Links.Where(x => !ReferenceEquals(x, l.Main)).ToList();
                         if (nonMain.Count > 0)
@@ -1381,9 +1381,9 @@ public sealed partial class Receiver
         public int Opening;
 
         public PieceWriter? Writer;
-        public Dictionary<PeerLink, HashSet<Receiver.PieceKey>> InFlight = [];
-        public Dictionary<Receiver.PieceKey, DateTime> Requested = [];
-        public Queue<Receiver.PieceKey> Retry = [];
+        public Dictionary<PeerLink, HashSet<PieceKey>> InFlight = [];
+        public Dictionary<PieceKey, DateTime> Requested = [];
+        public Queue<PieceKey> Retry = [];
         public Dictionary<int, HashSet<int>> Done = [];
         public RateMeter Meter = new();
 

@@ -181,7 +181,7 @@ public sealed class ReceivingLinks
         if (!folders.TryGetValue(Time.Upper(p.t), out var entry)) return;
         var ack = Take(boxID, new DropOfferHeader
         {
-            code = done.code, linkID = done.linkID, @from = p.n, project = p.j,
+            code = done.code, linkID = done.linkID, from = p.n, project = p.j,
             bytes = p.b ?? 0, files = p.f ?? 0,
         });
         Log.Debug($"hosted: {p.n}'s upload is up; taking it ({(ack.ok ? "ok" : ack.message ?? "no")})");
@@ -521,7 +521,7 @@ public sealed class ReceivingLinks
 
     private DropOfferHeader OfferHeader(OutgoingTransfer t) => new()
     {
-        code = App?.Sender.Payload(t).Code ?? "", linkID = t.linkID, @from = t.fromName,
+        code = App?.Sender.Payload(t).Code ?? "", linkID = t.linkID, from = t.fromName,
         project = t.project, bytes = t.TotalBytes, files = t.files.Count,
     };
 

@@ -436,7 +436,7 @@ public sealed class Sender {
 				.Select(h => (h, (int)r.port, NetworkInfo.IsPrivate(h) ? 2.0 : 6.0)).ToList();
 			var made = await Dialer.Race(hosts, crypto,
 				WireMessage.Make(WireKind.ping, new PingHeader { bulk = false }), waitForReply: true);
-			if (made is { } found) Adopt(found.Item1);
+			if (made is { } found) Adopt(found.link);
 		});
 	}
 }

@@ -64,7 +64,7 @@ public static class SingleInstance
         return false;
     }
 
-    public static System.Action<string>? OnLink;
+    public static Action<string>? OnLink;
 
     /// <summary>Links that arrived before the UI was ready. Each is returned exactly once.</summary>
     public static List<string> TakePending()
@@ -100,7 +100,7 @@ public static class SingleInstance
                     // Hand it straight to the app if the handler is wired, otherwise keep it
                     // until the UI takes the pending links. The handler is read under the lock
                     // TakePending uses, so a link can't land in pending after the UI took them.
-                    System.Action<string>? handler;
+                    Action<string>? handler;
                     lock (pending) { handler = OnLink; if (handler == null) pending.Add(link); }
                     handler?.Invoke(link);
                 }

@@ -1,5 +1,3 @@
-using System.Threading;
-
 namespace Fenroria;
 
 /// <summary>
@@ -489,7 +487,7 @@ public sealed class Syncer
         if (missing <= 0 || peer.Main is null) return;
         // We don't know where the host answers (it dialled us): send it our addresses and ask it to
         // open the connections itself.
-        if (peer.Host is not { } host0 || peer.Port == 0)
+        if (peer.Host is not { } host || peer.Port == 0)
         {
             if (App is not { } appDialBack) return;
             var hosts = NetworkInfo.LinkHosts(appDialBack.PortMapper.PublicAddress).Where(h => h != "127.0.0.1").ToList();
@@ -500,7 +498,6 @@ public sealed class Syncer
             MainThread.After(15, () => peer.Opening = 0); // the host had a while to answer; assume any attempts of theirs failed
             return;
         }
-        var host = host0;
         for (var i = 0; i < missing; i++)
         {
             peer.Opening++;
@@ -610,9 +607,9 @@ public sealed class Syncer
                 // At most 64 dials, whatever count was asked for.
                 for (var i = 0; i < Math.Min(dial.count, 64); i++) MainThread.Run(async () =>
                 {
-                    var out2 = await Dialer.Attempt(host, dial.port, backCrypto,
+                    var extra = await Dialer.Attempt(host, dial.port, backCrypto,
                         WireMessage.Make(WireKind.ping, new PingHeader { bulk = true }), timeout: 5);
-                    if (out2 is not null) Attach(id, out2, main: false);
+                    if (extra is not null) Attach(id, extra, main: false);
                 });
                 break;
             case WireKind.stopped:
