@@ -3,7 +3,7 @@ using System.Net.Http;
 
 namespace Fenroria;
 
-/// <summary>经云端投递回传请求。</summary>
+/// <summary>Callback requests, delivered through the cloud.</summary>
 public static class Callbacks
 {
     public const string DoneMarker = "@done";
@@ -33,7 +33,7 @@ public static class Callbacks
         catch { return false; }
     }
 
-    /// <summary>取走属于这些分享的请求，并清理过期的。</summary>
+    /// <summary>Take the requests that belong to these shares, and clear out expired ones.</summary>
     public static async Task<List<CallbackRequest>> Take(string uid, string token, Func<Guid, bool> mine)
     {
         if (TestDir is { } dir)
@@ -69,7 +69,7 @@ public static class Callbacks
         foreach (var (key, r) in items)
         {
             bool ours = Guid.TryParse(r.share, out var g) && mine(g);
-            // 「已下载」存档一年
+            // a "downloaded" note is kept for a year
             bool message = r.hosts.FirstOrDefault()?.StartsWith('@') == true;
             // Lifetimes: the done marker lasts 366 days, other '@' messages 7 days (604,800 s),
             // and plain requests 300 s.

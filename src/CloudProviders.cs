@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 
 namespace Fenroria;
 
-/// <summary>云服务提供者的短码与显示名。</summary>
+/// <summary>The cloud providers' short codes and display names.</summary>
 public static class CloudProviders
 {
     /// <summary>
@@ -20,7 +20,7 @@ public static class CloudProviders
 
 public sealed class CloudInfo
 {
-    /// <summary>过期的绝对时刻（Unix 秒）。</summary>
+    /// <summary>When it expires, in Unix seconds.</summary>
     public double x { get; set; }
     [JsonIgnore]
     public CloudProvider? Provider => CloudProviders.FromCode(v);
@@ -45,7 +45,7 @@ public sealed class CloudManifest
     public int? y { get; set; }
 }
 
-/// <summary>上传到云端的一份密文副本。</summary>
+/// <summary>An encrypted copy uploaded to the cloud.</summary>
 public sealed class CloudCopy
 {
     public CloudProvider provider { get; set; }
@@ -57,18 +57,18 @@ public sealed class CloudCopy
     public long uploadedBytes { get; set; }
     public DateTime? uploadedAt { get; set; }
     public string? problem { get; set; }
-    /// <summary>账户里已没有清单。</summary>
+    /// <summary>The manifest is no longer in the account.</summary>
     public bool? deleted { get; set; }
     public bool? held { get; set; }
     public string? then { get; set; }
-    /// <summary>这个空间落在谁的账户里 —— null 即发送者自己。</summary>
+    /// <summary>Whose account the copy lives in; null is the sender's own.</summary>
     public string? hostedBy { get; set; }
     public Dictionary<string, string>? slots { get; set; }
     public Dictionary<string, string>? slotLocs { get; set; }
-    /// <summary>落在别人名下时的保留日数。</summary>
+    /// <summary>How many days it is kept when it lives in someone else's account.</summary>
     public int? hostDays { get; set; }
 
-    /// <summary>没有清单就等于从没上传过。</summary>
+    /// <summary>Without a manifest it counts as never uploaded.</summary>
     [JsonIgnore]
     public bool Ready => uploadedAt != null && manifest != null && deleted != true;
 
@@ -90,7 +90,7 @@ public static class CloudSeal
     /// </summary>
     public static byte[] Aad(int file, int piece) => Encoding.UTF8.GetBytes($"fenroria-cloud:{file}:{piece}");
 
-    // AES-GCM 的密文布局是「随机数 + 密文 + 16 字节标签」。
+    // AES-GCM's sealed layout is nonce + ciphertext + 16-byte tag.
     public const int Overhead = 28;
 
     public static byte[] Seal(ReadOnlySpan<byte> plain, byte[] key, byte[] aad)
@@ -117,7 +117,7 @@ public static class CloudSeal
         catch { return null; }
     }
 
-    /// <summary>文件按片加密后的总大小 —— 每片多出一份 Overhead。</summary>
+    /// <summary>A file's total size once sealed piece by piece: each piece adds one Overhead.</summary>
     public static long SealedSize(long size, int piece) => size + (size + piece - 1) / piece * Overhead;
 
     public static (long offset, int length) Range(int i, long fileSize, int piece)
@@ -125,7 +125,7 @@ public static class CloudSeal
         // Offsets assume every earlier piece is full: piece 4, size 10, i = 2 gives offset 64 and
         // length 2 + 28 = 30, ending at 94, the sealed size; i must stay below the piece count.
         int plainLength = (int)Math.Min(piece, fileSize - (long)i * piece);
-        // 等宽布局：每片都是「满片 + 帽子」。
+        // Fixed-width layout: every piece takes a full piece plus its Overhead.
         return ((long)i * (piece + Overhead), plainLength + Overhead);
     }
 }
@@ -139,18 +139,18 @@ public static class CloudPrefs
     /// </summary>
     public static int KeepDays { get => int.TryParse(Prefs.Get("cloudKeepDays"), out var d) && d > 0 ? d : 15; set => Prefs.Set("cloudKeepDays", Math.Clamp(value, 1, 365).ToString()); }
 
-    /// <summary>null 表示点对点发送。sendMethod 是现行设置；没有它时按旧的 cloudFirst 翻译。</summary>
+    /// <summary>Null means peer to peer. sendMethod is the current setting; without it, the older cloudFirst is read instead.</summary>
     public static CloudProvider? Method { get => Prefs.Get("sendMethod") is { } s ? CloudProviders.FromCode(s) : (Prefs.Get("cloudFirst") == "1" ? Preferred : (CloudProvider?)null); set => Prefs.Set("sendMethod", value?.Code() ?? "p2p"); }
 
-    /// <summary>测试沙盒根。</summary>
+    /// <summary>The test cloud's root folder.</summary>
     public static readonly string? TestDir = Environment.GetEnvironmentVariable("FENRORIA_CLOUD_TEST_DIR");
 }
 
-/// <summary>Dropbox 应用配置；运行时可用 dropboxAppKey 覆盖密钥。</summary>
+/// <summary>The Dropbox app's settings; the dropboxAppKey setting overrides its key at run time.</summary>
 static class DropboxConfig
 {
     public const string BuiltInKey = "YOUR_DROPBOX_APP_KEY";
-    public const int Port = 53689;     // OAuth 回调端口
+    public const int Port = 53689;     // the OAuth callback port
     public static string AppKey => Prefs.Get("dropboxAppKey") ?? BuiltInKey;
     /// <summary>
     /// The loopback redirect must use the same port as the OAuth callback listener.
@@ -158,7 +158,7 @@ static class DropboxConfig
     public static string Redirect => $"http://127.0.0.1:{Port}/dropbox";
 }
 
-/// <summary>用户可见的云端失败 —— 只会带着给用户看的句子抛出。</summary>
+/// <summary>A cloud failure the user sees: only ever thrown with a sentence meant for them.</summary>
 public sealed class CloudException(string m, bool gone = false, bool full = false) : Exception(m)
 {
     public bool Gone { get; } = gone;

@@ -9,12 +9,12 @@ using System.Threading.Tasks;
 namespace Fenroria;
 
 /// <summary>
-/// Sending a bubble to a connected cloud, using a provider's own API in place of the Fenroria server.
+/// Sending a package to a connected cloud, using a provider's own API in place of the Fenroria server.
 ///
-///   Google Drive  One folder "Fenroria" at the top of the drive, one inside it per bubble. A small file
+///   Google Drive  One folder "Fenroria" at the top of the drive, one inside it per package. A small file
 ///                 is shared as "anyone with the link can read".
 ///
-///   Dropbox       Files keep their own names in a folder named after the bubble, which Dropbox makes on
+///   Dropbox       Files keep their own names in a folder named after the package, which Dropbox makes on
 ///                 first upload. A small file is known by its public shared link.
 /// </summary>
 public static class CloudUpload
@@ -66,7 +66,7 @@ public static class CloudUpload
         catch { return null; }
     }
 
-    /// <summary>Make the bubble's folder and return what every part and the record call its parent.</summary>
+    /// <summary>Make the package's folder and return what every part and the record call its parent.</summary>
     public static async Task<string> MakeFolder(CloudProvider provider, string name, Guid id, string token)
     {
         switch (provider)

@@ -3,12 +3,12 @@ using System.Net.Http;
 
 namespace Fenroria;
 
-/// <summary>站内信箱 —— 把文件直接寄到一个邮箱。
-/// 存在 fenroria_inbox/&lt;邮箱键&gt;/&lt;编号&gt;；一个月还没收的作废。</summary>
+/// <summary>The inbox: files sent straight to an email address.
+/// Kept at fenroria_inbox/&lt;email key&gt;/&lt;id&gt;; an entry not collected within a month lapses.</summary>
 public sealed class InboxItem
 {
     public string link { get; set; } = "";
-    public string from { get; set; } = "";      // 发件人
+    public string from { get; set; } = "";      // the sender
     public string project { get; set; } = "";
     public string? company { get; set; }
     public string? details { get; set; }
@@ -25,10 +25,10 @@ public static class Inbox
 
     public static string Key(string email)
     {
-        // 小写、点换逗号。
+        // Lowercase, with dots turned into commas.
         string k = email.Trim().ToLowerInvariant().Replace(".", ",");
         var sb = new System.Text.StringBuilder();
-        // ASCII 字母数字与 -._~!$&'()*+,;=:@ 原样，其余逐字节百分号编码。
+        // ASCII letters and digits and -._~!$&'()*+,;=:@ stay as they are; the rest is percent-encoded byte by byte.
         foreach (var b in System.Text.Encoding.UTF8.GetBytes(k))
         {
             char c = (char)b;
@@ -43,7 +43,7 @@ public static class Inbox
     public static async Task Post(InboxItem item, string email, string token) =>
         await Cloud.Request(HttpMethod.Post, $"{Root}/{Key(email)}", token, Json.Encode(item));
 
-    /// <summary>读邮箱；顺手清掉过期的。失败返回 null。</summary>
+    /// <summary>Read the inbox, clearing out expired entries on the way. Null on failure.</summary>
     public static async Task<List<(string id, InboxItem item)>?> Pending(string email, string token)
     {
         string k = Key(email);
@@ -55,7 +55,7 @@ public static class Inbox
         }
         catch (HttpRequestException)
         {
-            return null;                                 // 真失败 —— 调用方不许把它当「邮箱为空」
+            return null;                                 // a real failure: callers must not take it for an empty inbox
         }
         catch { return new List<(string, InboxItem)>(); }
         if (items == null) return new List<(string, InboxItem)>();

@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 
 namespace Fenroria;
 
-// The connection code: one self-contained line that says who sent, where to send, what to call it,
-// what it costs, and what's needed to get in.
+// The connection code: one self-contained line that says who sent, where to reach them, what to call
+// it, how big it is, and what's needed to get in.
 //
 // The fields are short single letters because they are the wire's names.
 public sealed class LinkPayload
@@ -13,25 +13,24 @@ public sealed class LinkPayload
     /// t and s together are what Crypto derives the wire keys from.
     /// </summary>
     public Guid t { get; set; }
-    public ushort p { get; set; }
-    public ushort? q { get; set; }           // alternate port, if allowed
-    public string s { get; set; } = "";      // secret, base64url
-    // "ws" or "bonjour" = a service of this kind; anything else, the address to send to
+    public ushort p { get; set; }            // the port the sender listens on
+    public ushort? q { get; set; }           // the port the router opened for it, for public addresses
+    public string s { get; set; } = "";      // secret, base64
+    // the owner's account, asked to call back when the sender can't be reached; null when not signed in
     public string u { get; set; }
-    public Guid? d { get; set; }             // sender's id — remembered by the receiving side, kept through changes
+    public Guid? d { get; set; }             // the install ID of the computer that made it
     public string n { get; set; } = "";      // name the sender shows
-    public List<string> h { get; set; } = new();  // all sender addresses — shown so the menu on the other end can match
-    public string c { get; set; } = "";      // what this connection costs: "" free, or "meter"
-    public string j { get; set; } = "";      // ... the meter's name, e.g. "iPhone"
-    public long? b { get; set; }             // ... bytes the meter had left when the code was made
-    public int? f { get; set; }              // ... that whole pot, the day it was made
-    public string k { get; set; }            // ... when it was made (UTC); "" = it doesn't run out
-    public bool? rw { get; set; }            // the editable copy — safe to open in an editing sender without adopting
-    public CloudInfo o { get; set; }         // the cloud the sender is in: project, the sender's uid, its name
+    public List<string> h { get; set; } = new();  // every address the sender can be dialled at
+    public string c { get; set; } = "";      // the sender's company
+    public string j { get; set; } = "";      // the project, or the link's or folder's title
+    public long? b { get; set; }             // total bytes
+    public int? f { get; set; }              // file count
+    public string k { get; set; }            // what it opens: null for a transfer, "sync", "drop" or "dropProject"
+    public bool? rw { get; set; }            // a synced folder that both sides may change
+    public CloudInfo o { get; set; }         // the cloud copy, when there is one
 
-    // where this line came from: "account" is the Save / Copy code button, "memory" is the laptop's
-    // own copy (sessions.json), "esp" is the ESP32 sketch's copy. Written by whatever made the line;
-    // something made with old source has no source and reads as it always did.
+    // a receiving link's cloud (its provider code), where senders may upload first; null when it
+    // takes no uploads
     public string r { get; set; }
 
     /// <summary>

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace Fenroria;
 
-/// <summary>短链 —— 编号、应用与网页地址，以及云端登记。</summary>
+/// <summary>Short links: their IDs, app and web addresses, and their record in the cloud.</summary>
 public static class Links
 {
     public const string Scheme = "fenroria://get/";
@@ -49,7 +49,7 @@ public static class Links
     /// </summary>
     static readonly Regex Embedded = new(@"(?<![A-Za-z0-9])(?=([A-Za-z2-9]{4}[- ]?[A-Za-z2-9]{4}[- ]?[A-Za-z2-9]{4})(?![A-Za-z0-9]))");
 
-    /// <summary>从一段文字里把短链编号捞出来。它会活在邮件 / 聊天 / 文档里，或直接是码本身。</summary>
+    /// <summary>Fish a short link's ID out of a piece of text. It lives in emails, chats and documents, or is the code itself.</summary>
     public static string? IdIn(string text)
     {
         var s = text.Trim();
@@ -73,7 +73,7 @@ public static class Links
 
     public sealed class Entry
     {
-        public string owner { get; set; } = "";     // 属主的账号
+        public string owner { get; set; } = "";     // the owner's account
         public string code { get; set; } = "";
         public string from { get; set; } = "";
         public string title { get; set; } = "";

@@ -205,7 +205,7 @@ public sealed class SavedState
     {
         try
         {
-            // Under the self-test the store must start empty: a hub left behind by an
+            // Under the self-test the store must start empty: a transfer left behind by an
             // earlier run would otherwise reappear in this one's "Recent transfers" and
             // break any assertion over the rows it renders. A run that points FENRORIA_HOME
             // somewhere is using its own folder and keeps whatever it left there.
