@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 /// Persistent settings, stored as a JSON file under <c>Paths.Data</c>. Every read and

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Fenroria;
 
 /// <summary>One file's state, for comparing a member's picture with mine.</summary>
