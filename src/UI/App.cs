@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -7,10 +6,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
-using NativeMenu = Avalonia.Controls.NativeMenu;
-using NativeMenuItem = Avalonia.Controls.NativeMenuItem;
-using NativeMenuItemSeparator = Avalonia.Controls.NativeMenuItemSeparator;
-using ButtonClick = Avalonia.Controls.Button;
 
 namespace Fenroria.UI;
 
@@ -44,9 +39,9 @@ public sealed class App : Avalonia.Application
         });
         RequestedThemeVariant = ThemeVariant.Dark;
         // Plain buttons draw no background of their own, at rest, on hover or pressed.
-        Styles.Add(new Avalonia.Styling.Style(x => x.OfType<ButtonClick>().Class("plain").Template().Name("PART_ContentPresenter")) { Setters = { new Avalonia.Styling.Setter(ContentPresenter.BackgroundProperty, Avalonia.Media.Brushes.Transparent) } });
-        Styles.Add(new Avalonia.Styling.Style(x => x.OfType<ButtonClick>().Class("plain").Class(":pointerover").Template().Name("PART_ContentPresenter")) { Setters = { new Avalonia.Styling.Setter(ContentPresenter.BackgroundProperty, Avalonia.Media.Brushes.Transparent) } });
-        Styles.Add(new Avalonia.Styling.Style(x => x.OfType<ButtonClick>().Class("plain").Class(":pressed").Template().Name("PART_ContentPresenter")) { Setters = { new Avalonia.Styling.Setter(ContentPresenter.BackgroundProperty, Avalonia.Media.Brushes.Transparent) } });
+        Styles.Add(new Style(x => x.OfType<Button>().Class("plain").Template().Name("PART_ContentPresenter")) { Setters = { new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent) } });
+        Styles.Add(new Style(x => x.OfType<Button>().Class("plain").Class(":pointerover").Template().Name("PART_ContentPresenter")) { Setters = { new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent) } });
+        Styles.Add(new Style(x => x.OfType<Button>().Class("plain").Class(":pressed").Template().Name("PART_ContentPresenter")) { Setters = { new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent) } });
     }
 
     public override void OnFrameworkInitializationCompleted()
@@ -73,21 +68,20 @@ public sealed class App : Avalonia.Application
             Window.Show();
             // Posted at background priority so the welcome comes after the window has been shown.
             if (!BackgroundPrefs.Welcomed && !AppModel.Testing)
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => Dialogs.Welcome(Window), DispatcherPriority.Background);
+                Dispatcher.UIThread.Post(() => Dialogs.Welcome(Window), DispatcherPriority.Background);
         }
         SetUpTray(desktop);
         // fenroria:// links from a second launch arrive here
-        SingleInstance.OnLink = text => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenLink(text));
+        SingleInstance.OnLink = text => Dispatcher.UIThread.Post(() => OpenLink(text));
         // Links queued before the handler was set are opened now, once the window is in place.
         foreach (var text in SingleInstance.TakePending()) OpenLink(text);
 
         // Every second while something moves, otherwise every tenth second, so the tray stays current without the window open.
-        Avalonia.Threading.DispatcherTimer.Run(() => { if (Model.Activities.Count > 0 || ++trayTicks % 10 == 0) UpdateTray(); return true; }, TimeSpan.FromSeconds(1));
+        DispatcherTimer.Run(() => { if (Model.Activities.Count > 0 || ++trayTicks % 10 == 0) UpdateTray(); return true; }, TimeSpan.FromSeconds(1));
         // No update check under test. Otherwise it waits five seconds after startup.
         if (!AppModel.Testing)
         {
-            void CheckForUpdate() => Updater.Check(true);
-            Avalonia.Threading.DispatcherTimer.RunOnce(CheckForUpdate, TimeSpan.FromSeconds(5));
+            DispatcherTimer.RunOnce(() => Updater.Check(true), TimeSpan.FromSeconds(5));
         }
         base.OnFrameworkInitializationCompleted();
     }

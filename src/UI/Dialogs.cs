@@ -456,7 +456,7 @@ public static class Dialogs
             var image = Kit.Logo(Branding.OwnData);
             if (image != null) logo.Children.Add(new Border
             {
-                Child = new Image { Source = image, Height = 48, MaxWidth = 180, Stretch = Avalonia.Media.Stretch.Uniform },
+                Child = new Image { Source = image, Height = 48, MaxWidth = 180, Stretch = Stretch.Uniform },
                 BorderBrush = Kit.Line, BorderThickness = new(1), CornerRadius = new(6), Padding = new(6),
             });
             logo.Children.Add(Kit.Button("Choose…", async () =>
@@ -691,7 +691,6 @@ public static class Dialogs
 
             if (box != null)                         // code and copying the link need a saved link
             {
-                model.Links.Payload(box);
                 p.Children.Add(Kit.Card(Kit.Column(10,
                     Kit.Row(30, Kit.CodeBadge(box.linkID, "Code"),
                         Kit.ShareButtons(

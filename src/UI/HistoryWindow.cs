@@ -215,9 +215,9 @@ public static class HistoryWindow
         // Finished incoming transfers fall through to the folder check below.
         if (inMem is not null && inMem.state != InState.done)
         {
-            string? how = AppModel.IncomingStatus(inMem);
+            string how = AppModel.IncomingStatus(inMem);
             // In-progress states stay available; cancelled and failed ones are greyed.
-            return (how!, inMem.state is not (InState.stopped or InState.failed));
+            return (how, inMem.state is not (InState.stopped or InState.failed));
         }
         // The folder's existence is checked again on every refill.
         if (e.folder is not null && Directory.Exists(e.folder)) return (e.removed is null ? "In its folder" : "In its folder (removed from list)", true);
@@ -228,7 +228,7 @@ public static class HistoryWindow
     }
 
     // Right-click menu for a history row.
-    private static Avalonia.Controls.ContextMenu Menu(AppModel model, HistoryEntry e, Action refill)
+    private static ContextMenu Menu(AppModel model, HistoryEntry e, Action refill)
     {
         var m = new ContextMenu();
         void Item(string title, Action a)

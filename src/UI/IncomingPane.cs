@@ -1,5 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using System;
 using System.Collections.Generic;
@@ -44,18 +46,18 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
         var t = T;
         if (t is null) return new TextBlock();
 
-        var stack = new StackPanel { Spacing = 14, Margin = new Avalonia.Thickness(28, 22), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
+        var stack = new StackPanel { Spacing = 14, Margin = new Thickness(28, 22), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
 
         var heading = Kit.Row(14);
         if (t.hasLogo == true && Kit.Logo(Branding.LogoFor(id)) is { } logo)
-            heading.Children.Add(new Image { Source = logo, Height = 44, MaxWidth = 160, Stretch = Avalonia.Media.Stretch.Uniform });
+            heading.Children.Add(new Image { Source = logo, Height = 44, MaxWidth = 160, Stretch = Stretch.Uniform });
         var company = t.fromName + (string.IsNullOrEmpty(t.company) ? "" : ", " + t.company);
         heading.Children.Add(Kit.Column(3,
-            Kit.Text(t.project.Length > 0 ? t.project : "Files", 22, Avalonia.Media.FontWeight.SemiBold),
-            Kit.Text($"From {company}" + (t.fromEmail != null ? $" <{t.fromEmail}>" : ""), 13, Avalonia.Media.FontWeight.Normal, Kit.Secondary),
+            Kit.Text(t.project.Length > 0 ? t.project : "Files", 22, FontWeight.SemiBold),
+            Kit.Text($"From {company}" + (t.fromEmail != null ? $" <{t.fromEmail}>" : ""), 13, FontWeight.Normal, Kit.Secondary),
             Kit.Text($"{t.fileCount} file{(t.fileCount == 1 ? "" : "s")}"
                 + (t.totalBytes > 0 ? $", {Format.Bytes(t.totalBytes)}" : "")
-                + (t.box != null ? $" · to your {t.box}" : ""), 13, Avalonia.Media.FontWeight.Normal, Kit.Secondary)));
+                + (t.box != null ? $" · to your {t.box}" : ""), 13, FontWeight.Normal, Kit.Secondary)));
         stack.Children.Add(Pane.WithTrash(heading, "Remove from Fenroria (an unfinished download goes to the Recycle Bin)", () => model.DeleteIncoming(id)));
 
         if (!string.IsNullOrEmpty(t.details))
@@ -65,7 +67,7 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
             stack.Children.Add(Kit.Message("Message from " + who, t.details));
         }
         if (t.note != null)
-            stack.Children.Add(t.warn == true ? Kit.Warn(t.note) : Kit.Text(t.note, 13, Avalonia.Media.FontWeight.Medium, Kit.Secondary, wrap: true));
+            stack.Children.Add(t.warn == true ? Kit.Warn(t.note) : Kit.Text(t.note, 13, FontWeight.Medium, Kit.Secondary, wrap: true));
 
         // The accept card shows only until the transfer is accepted. After that the progress view
         // takes its place.
@@ -87,15 +89,15 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
             }, prominent: true, icon: "M11,4H13V16L18.5,10.5L19.92,11.92L12,19.84L4.08,11.92L5.5,10.5L11,16V4Z");
             var decline = Kit.Button("Decline", () => model.DeleteIncoming(id));
             stack.Children.Add(Kit.Card(Kit.Column(10,
-                Kit.Text("Accept these files?", 15, Avalonia.Media.FontWeight.SemiBold),
-                Kit.Row(8, Kit.Icon("M10,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V8C22,6.89 21.1,6 20,6H12L10,4Z", 15, Kit.Secondary), Kit.Text("Into a new folder in " + folder, 12.5, Avalonia.Media.FontWeight.Normal, Kit.Secondary), change),
+                Kit.Text("Accept these files?", 15, FontWeight.SemiBold),
+                Kit.Row(8, Kit.Icon("M10,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V8C22,6.89 21.1,6 20,6H12L10,4Z", 15, Kit.Secondary), Kit.Text("Into a new folder in " + folder, 12.5, FontWeight.Normal, Kit.Secondary), change),
                 Kit.Row(8, acceptButton, decline)), 14));
         }
         else
         {
             progress = Kit.Progress(t.Fraction);
-            numbers = Kit.Text("", 12.5, Avalonia.Media.FontWeight.Normal, Kit.Secondary);
-            stack.Children.Add(Kit.Column(6, Kit.Text(AppModel.IncomingStatus(t), 13.5, Avalonia.Media.FontWeight.Medium),
+            numbers = Kit.Text("", 12.5, FontWeight.Normal, Kit.Secondary);
+            stack.Children.Add(Kit.Column(6, Kit.Text(AppModel.IncomingStatus(t), 13.5, FontWeight.Medium),
                 progress, numbers));
 
             var buttons = Kit.Row(8);
@@ -108,7 +110,7 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
             buttons.Children.Add(Kit.Button("Delete", () => model.DeleteIncoming(id), icon: "M6,19A2,2 0 0,0 8,21H16A2,2 0 0,0 18,19V7H6V19M8,9H16V19H8V9M15.5,4L14.5,3H9.5L8.5,4H5V6H19V4H15.5Z"));
             stack.Children.Add(buttons);
             if (t.state == InState.done && t.folder != null)
-                stack.Children.Add(Kit.Text($"Saved in {t.folder}, with “Transfer Info.txt”.", 12.5, Avalonia.Media.FontWeight.Normal, Kit.Secondary, wrap: true));
+                stack.Children.Add(Kit.Text($"Saved in {t.folder}, with “Transfer Info.txt”.", 12.5, FontWeight.Normal, Kit.Secondary, wrap: true));
         }
 
         if (t.linkID != null || t.code.Length > 0)
@@ -128,7 +130,7 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
             if (t.state == InState.needsAccept && !t.accepted)
             {
                 // untick what you don't want; says how much you're taking; Tick All / Untick All
-                var summary = Kit.Text("", 12, Avalonia.Media.FontWeight.Normal, Kit.Secondary);
+                var summary = Kit.Text("", 12, FontWeight.Normal, Kit.Secondary);
                 var boxes = new List<CheckBox>();
                 Button? all = null;
                 void Tally()
@@ -146,15 +148,15 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
                 foreach (var f in t.files.Take(2000))
                 {
                     var idx = f.index;
-                    var box = new CheckBox { IsChecked = !skip.Contains(idx), MinHeight = 0, Padding = new Avalonia.Thickness(4, 0), VerticalAlignment = VerticalAlignment.Center };
+                    var box = new CheckBox { IsChecked = !skip.Contains(idx), MinHeight = 0, Padding = new Thickness(4, 0), VerticalAlignment = VerticalAlignment.Center };
                     // This also fires when Untick All sets IsChecked, so skip and the summary
                     // follow bulk changes as well as single clicks.
                     box.IsCheckedChanged += (_, _) => { if (box.IsChecked == true) skip.Remove(idx); else skip.Add(idx); Tally(); };
                     boxes.Add(box);
-                    var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Avalonia.Thickness(0, 1) };
+                    var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(0, 1) };
                     grid.Children.Add(box);
-                    var name = Kit.Text(f.path, 12.5, Avalonia.Media.FontWeight.Normal); name.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(name, 1); grid.Children.Add(name);
-                    var size = Kit.Text(Format.Bytes(f.size), 12, Avalonia.Media.FontWeight.Normal, Kit.Secondary); size.Margin = new Avalonia.Thickness(12, 0, 0, 0); size.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(size, 2); grid.Children.Add(size);
+                    var name = Kit.Text(f.path, 12.5, FontWeight.Normal); name.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(name, 1); grid.Children.Add(name);
+                    var size = Kit.Text(Format.Bytes(f.size), 12, FontWeight.Normal, Kit.Secondary); size.Margin = new Thickness(12, 0, 0, 0); size.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(size, 2); grid.Children.Add(size);
                     rows.Children.Add(grid);
                 }
                 all = Kit.Button("Untick All", () =>
@@ -166,7 +168,7 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
                 });
                 var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
                 head.Children.Add(Kit.Caption("Files to download"));
-                summary.VerticalAlignment = VerticalAlignment.Center; summary.Margin = new Avalonia.Thickness(0, 0, 10, 0); Grid.SetColumn(summary, 1); head.Children.Add(summary);
+                summary.VerticalAlignment = VerticalAlignment.Center; summary.Margin = new Thickness(0, 0, 10, 0); Grid.SetColumn(summary, 1); head.Children.Add(summary);
                 Grid.SetColumn(all, 2); head.Children.Add(all);
                 stack.Children.Add(head);
                 stack.Children.Add(new ScrollViewer { Content = rows, MaxHeight = 300 });
@@ -183,7 +185,7 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
                 {
                     var names = string.Join(", ", t.files.Where(f => skipped.Contains(f.index)).Take(20).Select(f => f.path))
                         + (skipped.Count > 20 ? $", …and {skipped.Count - 20} more" : "");
-                    stack.Children.Add(Kit.Text("Not downloaded (unticked): " + names, 12, Avalonia.Media.FontWeight.Normal, Kit.Secondary, wrap: true));
+                    stack.Children.Add(Kit.Text("Not downloaded (unticked): " + names, 12, FontWeight.Normal, Kit.Secondary, wrap: true));
                 }
             }
         }

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Layout;
 using Avalonia.Media;
 
 namespace Fenroria.UI;
@@ -38,7 +40,7 @@ public sealed class OutgoingPane : Pane
         if (t == null)
             return new TextBlock();
 
-        var stack = new StackPanel { Spacing = 16, Margin = new Avalonia.Thickness(28, 22), MaxWidth = 760, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
+        var stack = new StackPanel { Spacing = 16, Margin = new Thickness(28, 22), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
 
         var who = t.dropName != null
             ? t.dropName + "’s receiving link"

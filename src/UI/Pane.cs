@@ -1,9 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
 
 namespace Fenroria.UI;
 
@@ -48,11 +49,11 @@ public abstract class Pane : UserControl
     }
 
     /// <summary>A rounded scrolling list of files (path ↔ size).</summary>
-    protected static Control FileList(System.Collections.Generic.IEnumerable<FileEntry> files, int max = 400)
+    protected static Control FileList(IEnumerable<FileEntry> files, int max = 400)
     {
         var panel = new StackPanel { Spacing = 0 };
         // Path on the left, size on the right.
-        foreach (var f in System.Linq.Enumerable.Take(files, max))
+        foreach (var f in files.Take(max))
         {
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 3) };
             row.Children.Add(Kit.Text(f.path, 12.5, FontWeight.Normal, null, false));
@@ -64,10 +65,9 @@ public abstract class Pane : UserControl
         }
         // This enumerates files a second time. Example: 450 files with max 400 shows 400 rows and
         // "…and 50 more"; with fewer than max, extra is negative and no line is added.
-        int extra = System.Linq.Enumerable.Count(files) - max;
+        int extra = files.Count() - max;
         if (extra > 0) panel.Children.Add(Kit.Text($"…and {extra} more", 12, FontWeight.Normal, Kit.Secondary, false));
         // The height cap makes long lists scroll instead of stretching the pane.
-        var scroll = new ScrollViewer { Content = panel, MaxHeight = 260 };
-        return scroll;
+        return new ScrollViewer { Content = panel, MaxHeight = 260 };
     }
 }
