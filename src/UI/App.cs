@@ -104,8 +104,8 @@ public sealed class App : Avalonia.Application
     {
         var menu = new NativeMenu();
         trayStatus = new NativeMenuItem("Nothing moving") { IsEnabled = false };
-        var roadItem = new NativeMenuItem("Open Fenroria");
-        roadItem.Click += (_, _) => Window?.ShowAndActivate();
+        var openItem = new NativeMenuItem("Open Fenroria");
+        openItem.Click += (_, _) => Window?.ShowAndActivate();
         var sendHere = new NativeMenuItem("New Transfer…");
         sendHere.Click += (_, _) => { Model.Select(AppModel.PaneKind.NewTransfer); Window?.ShowAndActivate(); };
         var receiveItem = new NativeMenuItem("Receive…");
@@ -131,7 +131,7 @@ public sealed class App : Avalonia.Application
         menu.Items.Add(new NativeMenuItemSeparator());
         menu.Items.Add(sendHere);
         menu.Items.Add(receiveItem);
-        menu.Items.Add(roadItem);
+        menu.Items.Add(openItem);
         menu.Items.Add(historyItem);
         var helpItem = new NativeMenuItem("Fenroria Help");
         helpItem.Click += (_, _) => AppModel.OpenHelp();

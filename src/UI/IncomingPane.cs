@@ -51,10 +51,10 @@ public sealed class IncomingPane(AppModel model, MainWindow window, Guid id) : P
         var heading = Kit.Row(14);
         if (t.hasLogo == true && Kit.Logo(Branding.LogoFor(id)) is { } logo)
             heading.Children.Add(new Image { Source = logo, Height = 44, MaxWidth = 160, Stretch = Stretch.Uniform });
-        var company = t.fromName + (string.IsNullOrEmpty(t.company) ? "" : ", " + t.company);
+        var from = t.fromName + (string.IsNullOrEmpty(t.company) ? "" : ", " + t.company);
         heading.Children.Add(Kit.Column(3,
             Kit.Text(t.project.Length > 0 ? t.project : "Files", 22, FontWeight.SemiBold),
-            Kit.Text($"From {company}" + (t.fromEmail != null ? $" <{t.fromEmail}>" : ""), 13, FontWeight.Normal, Kit.Secondary),
+            Kit.Text($"From {from}" + (t.fromEmail != null ? $" <{t.fromEmail}>" : ""), 13, FontWeight.Normal, Kit.Secondary),
             Kit.Text($"{t.fileCount} file{(t.fileCount == 1 ? "" : "s")}"
                 + (t.totalBytes > 0 ? $", {Format.Bytes(t.totalBytes)}" : "")
                 + (t.box != null ? $" · to your {t.box}" : ""), 13, FontWeight.Normal, Kit.Secondary)));

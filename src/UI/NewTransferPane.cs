@@ -481,13 +481,13 @@ public sealed class NewTransferPane : Pane
     private async Task Send(Way way)
     {
         problem.Text = "";
-        var a = name.Text?.Trim() ?? "";
-        var b = company.Text?.Trim() ?? "";
-        var c = project.Text?.Trim() ?? "";
-        var d = details.Text?.Trim() ?? "";
+        var yourName = name.Text?.Trim() ?? "";
+        var yourCompany = company.Text?.Trim() ?? "";
+        var projectName = project.Text?.Trim() ?? "";
+        var message = details.Text?.Trim() ?? "";
         // Trim first, then cap, so leading and trailing blanks don't count toward the
         // 1000-character limit.
-        if (d.Length > MessageLimit) d = d[..MessageLimit];
+        if (message.Length > MessageLimit) message = message[..MessageLimit];
         var target = model.DropTarget;
         // With a drop target the recipients field is neither shown nor read, so no addresses are
         // validated or stored.
@@ -507,13 +507,13 @@ public sealed class NewTransferPane : Pane
         {
             // Recents get the values as typed, before the defaults below fill in blanks, so a
             // filled-in default is never stored as if the user had typed it.
-            Recents.Add(a, Recents.Field.name);
-            Recents.Add(b, Recents.Field.company);
-            Recents.Add(c, Recents.Field.project);
+            Recents.Add(yourName, Recents.Field.name);
+            Recents.Add(yourCompany, Recents.Field.company);
+            Recents.Add(projectName, Recents.Field.project);
             // Name fallback order: account name, then the operating system user name.
-            if (a.Length == 0) a = model.Account.Name.Length > 0 ? model.Account.Name : Environment.UserName;
-            if (b.Length == 0) b = ProfileCompany;
-            if (c.Length == 0) c = DefaultProject;
+            if (yourName.Length == 0) yourName = model.Account.Name.Length > 0 ? model.Account.Name : Environment.UserName;
+            if (yourCompany.Length == 0) yourCompany = ProfileCompany;
+            if (projectName.Length == 0) projectName = DefaultProject;
             foreach (var e in to)
             {
                 Recents.Add(e, Recents.Field.email);
@@ -522,7 +522,7 @@ public sealed class NewTransferPane : Pane
 
             // files.ToList() hands the transfer its own list, so the files.Clear() calls below
             // leave it untouched.
-            var t = model.Sender.Create(a, b, model.Account.Email, c, d, to, files.ToList());
+            var t = model.Sender.Create(yourName, yourCompany, model.Account.Email, projectName, message, to, files.ToList());
             if (target != null)
             {
                 t.dropTo = target.Payload.Code;

@@ -114,13 +114,13 @@ public sealed class OutgoingPane : Pane
                     }));
                 }
 
-                var pp = Kit.Button("Send Peer to Peer Instead",
+                var peerToPeer = Kit.Button("Send Peer to Peer Instead",
                     () => model.SendPeerToPeerInstead(id));
 
-                ToolTip.SetTip(pp,
+                ToolTip.SetTip(peerToPeer,
                     "Stop uploading, delete what went up, and send it straight from this PC (it has to stay on).");
 
-                line.Children.Add(pp);
+                line.Children.Add(peerToPeer);
                 row.Children.Add(line);
                 stack.Children.Add(Kit.Card(row, 14));
             }

@@ -9,7 +9,7 @@ using Avalonia.Media;
 namespace Fenroria.UI;
 
 /// <summary>
-/// One closet's pane. Rebuilds only when its Signature() changes (a data fingerprint),
+/// The pane for one entry of the side list. Rebuilds only when its Signature() changes (a data fingerprint),
 /// so the periodic refresh doesn't strobe unchanged panes.
 /// </summary>
 public abstract class Pane : UserControl

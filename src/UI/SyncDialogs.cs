@@ -61,8 +61,8 @@ public static class SyncDialogs
             problem.Text = "";
             if (!model.Account.IsVerified) { problem.Text = "Sign in first to share a folder."; return; }
             if (folder == null) { problem.Text = "Choose a folder to sync."; return; }
-            var theirName = name.Text?.Trim() ?? "";
-            if (theirName.Length == 0) { problem.Text = "Add your name."; return; }
+            var yourName = name.Text?.Trim() ?? "";
+            if (yourName.Length == 0) { problem.Text = "Add your name."; return; }
             var justLink = linkOnly.IsChecked == true;
             var emails = justLink ? new List<string>() : SplitEmails(to.Text);
             // One invalid address rejects the whole list rather than sending to the valid ones.
@@ -74,13 +74,13 @@ public static class SyncDialogs
             // closes.
             share!.IsEnabled = false;
             var comp = company.Text?.Trim() ?? "";
-            Recents.Add(theirName, Recents.Field.name);
+            Recents.Add(yourName, Recents.Field.name);
             Recents.Add(comp, Recents.Field.company);
             foreach (var e in emails) { Recents.Add(e, Recents.Field.email); ContactBook.Note(e); }
 
             // The share is created and saved before publishing, so a failed publish must remove it
             // again (see the error branch below).
-            var sync = model.Syncer.Create(folder, readWrite.IsChecked == true, theirName, comp, emails);
+            var sync = model.Syncer.Create(folder, readWrite.IsChecked == true, yourName, comp, emails);
             model.Save();
             var error = await model.Publish(sync);
             if (error != null)
@@ -145,7 +145,7 @@ public static class SyncDialogs
         (s ?? "").Split(new[] { ',', ';', ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Trim()).ToList();
 }
 
-/// <summary>The window showing one folder that's synced with someone.</summary>
+/// <summary>The pane showing one folder that's synced with someone.</summary>
 public sealed class SyncPane : Pane
 {
     readonly AppModel model;
@@ -215,10 +215,10 @@ public sealed class SyncPane : Pane
             status = Kit.Text("", 14, FontWeight.SemiBold);
             numbers = Kit.Text("", 12.5, FontWeight.Normal, Kit.Secondary);
             progress = Kit.Progress(0, false);
-            var status_ = Kit.Column(8, status, progress, numbers);
-            if (s.folder != null) status_.Children.Add(Kit.Text(s.folder, 12, FontWeight.Normal, Kit.Secondary));
-            status_.Children.Add(Kit.Text("Syncs while Fenroria is open on both computers. Changes made while one is off catch up when both are back.", 12, FontWeight.Normal, Kit.Secondary, true));
-            root.Children.Add(Kit.Card(status_));
+            var statusCard = Kit.Column(8, status, progress, numbers);
+            if (s.folder != null) statusCard.Children.Add(Kit.Text(s.folder, 12, FontWeight.Normal, Kit.Secondary));
+            statusCard.Children.Add(Kit.Text("Syncs while Fenroria is open on both computers. Changes made while one is off catch up when both are back.", 12, FontWeight.Normal, Kit.Secondary, true));
+            root.Children.Add(Kit.Card(statusCard));
         }
 
         // On your computer: the code they use to accept, with buttons to copy the link, email it or copy the message.
