@@ -107,7 +107,7 @@ public static class HistoryWindow
                 Grid row = new() { ColumnDefinitions = new ColumnDefinitions(widths), Margin = new Avalonia.Thickness(12, 5) };
                 void Cell(Control c, int col) { Grid.SetColumn(c, col); row.Children.Add(c); }
                 // Arrow up for sent packages, down for received ones.
-                Cell(Kit.Icon(e.sent ? "M13,20H11V8L5.5,13.5L4.08,12.08L12,4.16L19.92,12.08L18.5,13.5L13,8V20Z" : "M11,4H13V16L18.5,10.5L19.92,11.92L12,19.84L4.08,11.92L5.5,10.5L11,16V4Z", 13, available ? (e.sent ? Kit.Brush("#FF9F0A") : Kit.Brush("#30D158")) : Kit.Secondary), 0);
+                Cell(Kit.Icon(e.sent ? "M13,20H11V8L5.5,13.5L4.08,12.08L12,4.16L19.92,12.08L18.5,13.5L13,8V20Z" : "M11,4H13V16L18.5,10.5L19.92,11.92L12,19.84L4.08,11.92L5.5,10.5L11,16V4Z", 13, available ? (e.sent ? Kit.Brush("#FF9F0A") : Kit.Green) : Kit.Secondary), 0);
                 TextBlock Col(string s)
                 {
                     TextBlock t = Kit.Text(s, 12.5, FontWeight.Normal, fg);

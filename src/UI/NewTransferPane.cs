@@ -378,7 +378,7 @@ public sealed class NewTransferPane : Pane
         // The 1 TB cap is decimal, 10^12 bytes. A total of exactly 1,000,000,000,000 is still
         // allowed, matching the "over the limit" test in UpdateFiles.
         var ready = !working && model.Account.IsVerified && files.Count > 0 &&
-                    files.Sum(f => f.Size) <= 1_000_000_000_000L;
+                    files.Sum(f => f.Size) <= SyncConstants.MaxTransferBytes;
         send.IsEnabled = ready;
         ways.IsEnabled = ready;
         ways.Opacity = ready ? 1 : 0.45;
@@ -461,8 +461,8 @@ public sealed class NewTransferPane : Pane
         var total = files.Sum(f => f.Size);
         totals.Text = files.Count == 0
             ? ""
-            : $"{files.Count} file{(files.Count == 1 ? "" : "s")}, {Format.Bytes(total)}" + (total > 1_000_000_000_000L ? "  — over the 1 TB limit for one transfer" : "");
-        totals.Foreground = total > 1_000_000_000_000L ? Kit.Red : Kit.Secondary;
+            : $"{files.Count} file{(files.Count == 1 ? "" : "s")}, {Format.Bytes(total)}" + (total > SyncConstants.MaxTransferBytes ? "  — over the 1 TB limit for one transfer" : "");
+        totals.Foreground = total > SyncConstants.MaxTransferBytes ? Kit.Red : Kit.Secondary;
         if (zoneBox != null)
         {
             zoneBox.MinHeight = files.Count == 0 ? 120 : 0;
@@ -535,7 +535,7 @@ public sealed class NewTransferPane : Pane
                 t.cloud = new CloudCopy
                 {
                     provider = host,
-                    pieceSize = 4 * 1024 * 1024,
+                    pieceSize = AppModel.CloudPiece,
                     then = "drop",
                     hostedBy = target.OwnerName,
                 };
@@ -554,7 +554,7 @@ public sealed class NewTransferPane : Pane
                 t.cloud = new CloudCopy
                 {
                     provider = cloud.Provider,
-                    pieceSize = 4 * 1024 * 1024,
+                    pieceSize = AppModel.CloudPiece,
                     then = way is Way.Copy ? "copy" : way is Way.Email ? "email" : way is Way.Message ? "message" : way is Way.Push ? "push" : "drop",
                 };
                 // The drop target is cleared before Save, so the saved state no longer points at
