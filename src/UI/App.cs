@@ -106,8 +106,8 @@ public sealed class App : Avalonia.Application
         trayStatus = new NativeMenuItem("Nothing moving") { IsEnabled = false };
         var openItem = new NativeMenuItem("Open Fenroria");
         openItem.Click += (_, _) => Window?.ShowAndActivate();
-        var sendHere = new NativeMenuItem("New Transfer…");
-        sendHere.Click += (_, _) => { Model.Select(AppModel.PaneKind.NewTransfer); Window?.ShowAndActivate(); };
+        var newTransferItem = new NativeMenuItem("New Transfer…");
+        newTransferItem.Click += (_, _) => { Model.Select(AppModel.PaneKind.NewTransfer); Window?.ShowAndActivate(); };
         var receiveItem = new NativeMenuItem("Receive…");
         receiveItem.Click += (_, _) => { Window?.ShowAndActivate(); Window?.ShowReceive(); };
         pauseHour = new NativeMenuItem("Pause Sync Folders for 1 Hour");
@@ -129,7 +129,7 @@ public sealed class App : Avalonia.Application
         quitItem.Click += (_, _) => Quit(desktop);
         menu.Items.Add(trayStatus);
         menu.Items.Add(new NativeMenuItemSeparator());
-        menu.Items.Add(sendHere);
+        menu.Items.Add(newTransferItem);
         menu.Items.Add(receiveItem);
         menu.Items.Add(openItem);
         menu.Items.Add(historyItem);
