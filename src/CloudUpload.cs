@@ -129,11 +129,11 @@ public static class CloudUpload
                 // Matching "uotaExceeded" without its first letter catches both "quotaExceeded"
                 // and "storageQuotaExceeded", so either spelling becomes a quota error rather than
                 // a generic failure.
-                if (Encoding.UTF8.GetString(m.Item1).Contains("uotaExceeded"))
+                if (Encoding.UTF8.GetString(m.Body).Contains("uotaExceeded"))
                     throw new CloudException("there isn’t enough free space in the account", full: true);
                 // Google has no path to return, so Loc is null.
-                return (m.Item3.Headers.Location?.ToString()
-                    ?? throw new CloudException($"Google Drive wouldn’t open an upload ({m.Item2})"), null);
+                return (m.Response.Headers.Location?.ToString()
+                    ?? throw new CloudException($"Google Drive wouldn’t open an upload ({m.Status})"), null);
             }
             default:
             {
@@ -169,7 +169,7 @@ public static class CloudUpload
                     {
                         ["name"] = name, ["parents"] = new JsonArray(folder), ["mimeType"] = "application/octet-stream",
                     });
-                var dest = m.Item3.Headers.Location ?? throw new CloudException("Google Drive refused the upload");
+                var dest = m.Response.Headers.Location ?? throw new CloudException("Google Drive refused the upload");
                 // No token is sent; the session URI from the Location header is used on its own
                 // for the PUT.
                 var (body, _, _) = await CloudHTTP.Send(dest.ToString(), HttpMethod.Put, null, null, data, null, "application/octet-stream");
