@@ -113,7 +113,7 @@ public sealed class Sender {
 		}
 		Keys.Set(null, id);
 		reader.Close(t.paths);
-		if (ActiveKey?.StartsWith(Time.Upper(id)) == true) { ActiveKey = null; Readout = null; readoutAt = DateTime.MinValue; }
+		if (ActiveKey?.StartsWith(Time.Upper(id)) == true) ClearActive();
 		UpdateQueue();
 		App?.Unpublish(t);
 		OnChange?.Invoke();
@@ -312,9 +312,12 @@ public sealed class Sender {
 	void Finish(string key) {   // the connection closes shortly; pieces already on it still arrive
 		if (Sessions.TryGetValue(key, out var s)) { var ls = s.Links.ToList(); MainThread.After(2, () => ls.ForEach(l => l.Cancel())); }
 		Sessions.Remove(key);
-		if (ActiveKey == key) { ActiveKey = null; Readout = null; readoutAt = DateTime.MinValue; }
+		if (ActiveKey == key) ClearActive();
 		UpdateQueue();
 	}
+
+	// No session is being served any more, so its speed readout goes too.
+	void ClearActive() { ActiveKey = null; Readout = null; readoutAt = DateTime.MinValue; }
 
 	void Closed(PeerLink link) {
 		links.Remove(link);
@@ -374,7 +377,7 @@ public sealed class Sender {
 		foreach (var (key, s) in Sessions.ToList())
 			if (s.Links.Count == 0 && s.LostAt is { } lost && (DateTime.UtcNow - lost).TotalSeconds > 60) {
 				Sessions.Remove(key);
-				if (ActiveKey == key) { ActiveKey = null; Readout = null; readoutAt = DateTime.MinValue; }
+				if (ActiveKey == key) ClearActive();
 				var t = Transfers.FirstOrDefault(x => x.id == s.TransferID);
 				if (t != null && t.state != OutState.done) t.state = OutState.waiting;
 				changed = true;
