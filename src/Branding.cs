@@ -49,9 +49,7 @@ namespace Fenroria
         public static void SetOwn(string file)
         {
             var data = File.ReadAllBytes(file);
-            // With no Convert installed, only data that passes IsPng is kept, and it is stored at
-            // its original size; with one, only what it could convert.
-            var png = Convert is { } convert ? convert(data, 256, false) : IsPng(data) ? data : null;
+            var png = Png(data);
             // The check comes before any write, so a rejected file leaves the current logo in
             // place.
             if (png == null) throw new FenroriaException("That file isn’t a picture Fenroria can read.");
@@ -72,14 +70,19 @@ namespace Fenroria
         /// </summary>
         static bool IsPng(byte[] b) => b.Length > 8 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47;
 
+        /// <summary>
+        /// A logo as PNG, or null. An installed Convert alone decides, fitting it to 256 pixels;
+        /// with none, only data that passes IsPng is kept, at its original size.
+        /// </summary>
+        static byte[] Png(byte[] data) => Convert is { } convert ? convert(data, 256, false) : IsPng(data) ? data : null;
+
         /// <summary>Keep the logo a sender sent.</summary>
         public static bool Store(byte[] data, Guid transfer)
         {
             // The size cap is applied before conversion: 2,000,000 bytes or more is refused
             // without being decoded.
             if (data.Length >= 2_000_000) return false;
-            // As in SetOwn, an installed Convert alone decides.
-            var png = Convert is { } convert ? convert(data, 256, false) : IsPng(data) ? data : null;
+            var png = Png(data);
             if (png == null) return false;
             // This overwrites any earlier logo for the same transfer; a failed write reports false
             // rather than throwing.
