@@ -919,18 +919,17 @@ public sealed partial class Receiver
         // An existing file or folder at the final name leads to "name 2.ext", "name 3.ext" and so
         // on.
         if (File.Exists(final) || Directory.Exists(final)) final = Unique(final);
+        // With its entry removed, the file no longer shows up in the saved partial pieces: it is
+        // either done, or forgotten so that Resume fetches it again and tries once more.
+        l.Done.Remove(f.index);
         try { File.Move(PartPath(t, f), final); }
         catch (Exception e)
         {
-            // Its pieces are forgotten, so Resume fetches the file again and tries once more.
-            l.Done.Remove(f.index); t.receivedBytes -= f.size;
+            t.receivedBytes -= f.size;
             CantSave(t, f, e);
             return;
         }
         t.filesDone.Add(f.index);
-        // With its entry removed, the finished file no longer shows up in the saved partial
-        // pieces.
-        l.Done.Remove(f.index);
     }
 
     /// <summary>A file that can't be saved under its name fails the transfer rather than count as received; the sender is told it stopped.</summary>
